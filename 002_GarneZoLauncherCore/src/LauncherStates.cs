@@ -16,7 +16,7 @@ public enum LoginOutcome { Succeeded, InvalidCredentials, NotOffered, Failed }
 
 public enum NewsSource { Site, Cache, Bundled, None }
 
-public enum PlannedState { UpToDate, Download, Staged }
+public enum PlannedState { Unchanged, Download, Staged }
 
 public enum SessionState { Playing, LoggedOut, Revoked, Banned, Unknown }
 

@@ -47,7 +47,7 @@ public static class LauncherTicketClient
                 // 429: the server withheld the ticket on purpose. Any other
                 // status is counted as a network failure.
                 TicketFailure kind = response.StatusCode == System.Net.HttpStatusCode.TooManyRequests
-                    ? TicketFailure.Refused
+                    ? TicketFailure.Busy
                     : TicketFailure.Network;
                 return new(TicketOutcome.Failed, null, $"HTTP {(int)response.StatusCode}", kind) { Required = required };
             }

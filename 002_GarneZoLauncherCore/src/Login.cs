@@ -127,7 +127,7 @@ public static class LauncherLoginClient
                                 Failure: LoginFailure.Banned, Reason: "banned");
                         case "maintenance":
                             return new LauncherLoginResult(LoginOutcome.Failed, Error: "server in maintenance (401 maintenance)",
-                                Failure: LoginFailure.Maintenance, Reason: "maintenance", Notice: MaintenanceNotice.Read(reply), Account: Text(reply, "Account"),
+                                Failure: LoginFailure.Maintenance, Reason: "maintenance", Messages: MaintenanceNotice.Read(reply), Account: Text(reply, "Account"),
                                 Refresh: refresh, RefreshExpires: expires);
                         default:
                             // The Reason travels along so that "refresh_expired" (the remembered token died)
@@ -328,7 +328,7 @@ public static class LoginPlay
     /// start is held.  Only a successful write lets the start go on.
     /// </summary>
     public static LoginStep? AfterTokenWrite(TokenWrite written)
-        => written == TokenWrite.Ok
+        => written == TokenWrite.Written
             ? null
             : new LoginStep(false, null, true, SaveKey,
                 $"TokenID not written into the account save ({written}): start held");

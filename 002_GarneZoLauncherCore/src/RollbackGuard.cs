@@ -86,7 +86,7 @@ public static class SiteLinks
 {
     /// <summary>
     /// IdnHost compares the ASCII form of internationalized hosts. A trailing dot is trimmed. The
-    /// leading dot in the suffix rejects hosts like "xgarnezo.example".
+    /// leading dot in the suffix rejects hosts like "x" + SiteDomain.
     /// </summary>
     public static bool IsAllowed(Uri? uri) =>
         uri is { IsAbsoluteUri: true }
@@ -94,5 +94,5 @@ public static class SiteLinks
         && uri.IsDefaultPort
         && uri.UserInfo.Length == 0
         && uri.IdnHost.TrimEnd('.').ToLowerInvariant() is var host
-        && (host == "garnezo.example" || host.EndsWith(".garnezo.example", StringComparison.Ordinal));
+        && (host == LauncherConfig.SiteDomain || host.EndsWith("." + LauncherConfig.SiteDomain, StringComparison.Ordinal));
 }

@@ -29,6 +29,14 @@ public sealed class ServiceProbe
 {
     readonly HttpClient _http;
     readonly TimeProvider _clock;
+
+    /// <summary>A test hands in its own handler and clock; the launcher takes the defaults.</summary>
+    public ServiceProbe(HttpClient? http = null, TimeProvider? clock = null)
+    {
+        _http = http ?? new HttpClient();
+        _clock = clock ?? TimeProvider.System;
+    }
+
     public TimeSpan Timeout { get; init; } = TimeSpan.FromSeconds(3);
 
     /// <summary>Where game files come from: the client's own update download host, falling back

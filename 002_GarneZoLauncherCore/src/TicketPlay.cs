@@ -18,11 +18,11 @@ public static class TicketPlay
         // The answer's own flag wins over the cached one, and with neither the ticket counts as
         // not required. For example, Required null with lastKnownRequired true gives required.
         var required = result.Required ?? lastKnownRequired ?? false;
-        if (result.Outcome == TicketOutcome.Served)
+        if (result.Outcome == TicketOutcome.Issued)
         {
             try
             {
-                // Success is returned only after the write. A null ticket in a Served answer
+                // Success is returned only after the write. A null ticket in an Issued answer
                 // clears the .ini.
                 writeIni(result.Ticket);
                 return new TicketStep(true, result.Ticket, null, "");
@@ -50,7 +50,7 @@ public static class TicketPlay
             return new TicketStep(false, null, key, result.Error);
         }
 
-        // Outcomes other than Served and required Failed end here. Any ticket left in the .ini is
+        // Outcomes other than Issued and required Failed end here. Any ticket left in the .ini is
         // cleared, so the game starts without one.
         var note = result.Outcome == TicketOutcome.Failed ? result.Error + ", starting without a ticket (not required)" : "";
         // A failed reset never blocks Play; it is only appended to the note.

@@ -1,8 +1,5 @@
 namespace GarneZo.Launcher.Core;
 
-/// <summary>What the window/tray machine should do in response to an event. Pure data so the machine stays testable.</summary>
-public enum TrayAction { None, HideToTray, Restore, Exit }
-
 /// <summary>
 /// The minimize-to-tray-on-launch state machine.
 ///

@@ -1,25 +1,5 @@
 namespace GarneZo.Launcher.Core;
 
-public enum UpdateGateState
-{
-	Fresh,
-	UpToDate,
-	Pending,
-	Installing,
-	NeedsRestart,
-	Offline,
-	VerifyFailed,
-	Failed
-}
-
-public enum AutoUpdateAction
-{
-	None,
-	WaitForGame,
-	Download,
-	Restart
-}
-
 public sealed record Backoff(TimeSpan First, TimeSpan Max)
 {
 	public static readonly Backoff Download = new Backoff(TimeSpan.FromSeconds(1.0), TimeSpan.FromSeconds(15.0));
@@ -133,6 +113,6 @@ public static class UpdateGate
 
 	public static bool RetriesByItself(UpdateGateState state)
 	{
-		return state is UpdateGateState.Offline or UpdateGateState.VerifyFailed or UpdateGateState.Failed;
+		return state is UpdateGateState.Offline or UpdateGateState.Failed;
 	}
 }

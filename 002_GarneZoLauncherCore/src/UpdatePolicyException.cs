@@ -9,6 +9,12 @@ public sealed class UpdatePolicyException : Exception
     /// One exception carries every refused entry, not just the first.
     /// </summary>
     public IReadOnlyList<Rejection> Rejected { get; }
+
+    public UpdatePolicyException(IReadOnlyList<Rejection> rejected)
+        : base("the update was refused: " + string.Join("; ", rejected.Select(r => r.Path + ": " + string.Join(", ", r.Reasons))))
+    {
+        Rejected = rejected;
+    }
 }
 
 /// <summary>
@@ -17,4 +23,10 @@ public sealed class UpdatePolicyException : Exception
 public sealed class UpdateIntegrityException : Exception
 {
     public string FilePath { get; }
+
+    public UpdateIntegrityException(string filePath, string message)
+        : base(filePath + ": " + message)
+    {
+        FilePath = filePath;
+    }
 }
