@@ -1,0 +1,41 @@
+using System.Net;
+
+namespace GarneZo.Launcher.Core.Tests;
+
+public sealed class BundledFilesTests : IDisposable
+{
+    private readonly string _dir = Path.Combine(Path.GetTempPath(), "gz-bundled-" + Guid.NewGuid().ToString("N"));
+    private string Data => Path.Combine(_dir, "data");
+
+    public void Dispose()
+    {
+        if (Directory.Exists(_dir)) Directory.Delete(_dir, true);
+    }
+
+    [Fact]
+    public void The_bundled_files_load_with_the_launchers_own_loaders()
+    {
+        var server = ServerTarget.From(Assert.Single(ServerList.Load(Data, Bundled.Text(Bundled.ServersJson))));
+        Assert.False(IPAddress.TryParse(server.Host, out _));
+        Assert.Equal(ClientRules.GameExe, ClientPatchData.Load(Data, Bundled.Text(Bundled.ClientPatchJson))!.InstalledExe);
+        Assert.NotEmpty(NewsFeed.Parse(Bundled.Text(Bundled.NewsJson)));
+        // As the launcher does before every check and start: extract the scripts, then find the launch script.
+        var scripts = Bundled.ExtractScripts(Path.Combine(Data, "scripts"));
+        Assert.True(File.Exists(new GameLauncher(new LauncherSettings(), _dir, server, scripts).ScriptPath));
+    }
+
+    [Fact]
+    public void The_trees_client_patch_data_wins_and_a_broken_one_falls_back_to_the_bundled()
+    {
+        var tree = Path.Combine(Data, "config", "client-patch.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(tree)!);
+        File.WriteAllText(tree, $$"""
+            {"installedExe": "{{ClientRules.GatedExe}}", "loginSlots": [64], "buildVersion": {"path": "b.ini"}, "gate": {} }
+            """);
+        var fromTree = ClientPatchData.Load(Data, Bundled.Text(Bundled.ClientPatchJson))!;
+        Assert.Equal((ClientRules.GatedExe, true), (fromTree.InstalledExe, fromTree.Gate is not null));
+
+        File.WriteAllText(tree, """{"installedExe": "x.exe", "loginSlots": [], "buildVersion": {"path": "b.ini"}}""");
+        Assert.Equal(ClientRules.GameExe, ClientPatchData.Load(Data, Bundled.Text(Bundled.ClientPatchJson))!.InstalledExe);
+    }
+}
