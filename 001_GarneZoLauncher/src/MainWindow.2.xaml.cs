@@ -247,7 +247,7 @@ public partial class MainWindow : Window
         var language = Loc.Instance.Language;
         NewsList.ItemsSource = _news.Count == 0
             ? new[] { new NewsRow(Loc.T("home.news.none"), "", "", null, null) }
-            : [.. _news.Select(n => (Entry: n.In(language), Link: NewsFeed.ArticleUri(n, language, "https://game-site.example/"))).Select(n => new NewsRow(n.Entry.Title, n.Entry.Body, n.Entry.Date ?? "", n.Entry.Tag, n.Link))];
+            : [.. _news.Select(n => (Entry: n.In(language), Link: NewsFeed.ArticleUri(n, language, SiteUrl))).Select(n => new NewsRow(n.Entry.Title, n.Entry.Body, n.Entry.Date ?? "", n.Entry.Tag, n.Link))];
     }
     private void OnNewsClick(object sender, WpfMouseButtonEventArgs e)
     {
@@ -296,7 +296,7 @@ public partial class MainWindow : Window
         _probing = true;
         try
         {
-            var downloadTarget = ServiceProbe.DownloadTarget(App.ClientUrlOverride ?? "https://download.game-site.example/", UpdaterUrl);
+            var downloadTarget = ServiceProbe.DownloadTarget(App.ClientUrlOverride ?? LauncherConfig.ClientUrl, UpdaterUrl);
             Uri? gameTarget;
             try
             {
@@ -512,14 +512,14 @@ public partial class MainWindow : Window
     /// that needs fixing).</summary>
     private string? InstallMessage()
     {
-        if (_plan is { HasClient: true, Client: not ClientStatus.Resolved })
+        if (_plan is { HasClient: true, Client: not ClientStatus.Ready })
         {
             // For each pending file, the bytes still to fetch are its size minus the part already
             // downloaded, floored at zero. A 100 MB file with 40 MB present counts 60 MB, and a
             // part larger than its entry counts 0.
             var size = FormatBytes(_plan.ClientPending.Sum(f =>
                 Math.Max(0, f.Entry.Size - f.PartBytes)));
-            return _plan.Client == ClientStatus.Install
+            return _plan.Client == ClientStatus.NeedsInstall
                 ? Loc.F("play.install.auto", size)
                 : Loc.F("play.update.auto", size);
         }
@@ -527,7 +527,7 @@ public partial class MainWindow : Window
         // gate and a plain wait get different texts.
         return ClientRules.IsInstall(GameRoot)
             ? null
-            : _updateState == UpdateGateState.Blocked
+            : _updateState == UpdateGateState.Offline
                 ? Loc.T("play.blocked.offline")
                 : Loc.T("play.install.waiting");
     }
@@ -558,17 +558,17 @@ public partial class MainWindow : Window
         {
             UpdateGateState.Checking => Loc.T("upd.msg.checking"),
             UpdateGateState.Pending => InstallMessage() ?? PendingMessage(),
-            UpdateGateState.Ready => _plan is { ClientPendingCount: > 0 } && ClientFilesInUse
+            UpdateGateState.Downloading => _plan is { ClientPendingCount: > 0 } && ClientFilesInUse
                 ? Loc.T("play.update.aftergame")
                 : InstallMessage() ?? PendingMessage(),
-            UpdateGateState.Restarting => ClientFilesInUse
+            UpdateGateState.Restart => ClientFilesInUse
                 ? Loc.T("play.update.restart.aftergame")
                 : _restartBlocked ? Loc.T("upd.msg.done.restart")
                 : Loc.T("play.update.restarting"),
-            UpdateGateState.Blocked => Loc.T("play.blocked.offline"),
+            UpdateGateState.Offline => Loc.T("play.blocked.offline"),
             UpdateGateState.Refused => Loc.T("play.blocked.refused"),
             UpdateGateState.Failed => _failText?.Invoke() ?? Loc.T("play.blocked.failed"),
-            UpdateGateState.Protected => _failText?.Invoke() ?? Loc.T("play.err.folder"),
+            UpdateGateState.Folder => _failText?.Invoke() ?? Loc.T("play.err.folder"),
             UpdateGateState.Paused => Loc.T("play.blocked.paused"),
             _ => Loc.T("upd.msg.checking"),
         };
@@ -632,11 +632,11 @@ public partial class MainWindow : Window
             }
             _presence.Show(new PresenceActivity(
                 Loc.T("rpc.details"),
-                "https://game-site.example/assets/img/discord-presence-512.png",
+                LauncherConfig.DiscordLogoUrl,
                 "GarneZo",
                 startedAt,
-                [new PresenceButton(Loc.T("rpc.play"), "https://game-site.example"),
-                 new PresenceButton("Discord", "https://discord.gg/invite-code")]));
+                [new PresenceButton(Loc.T("rpc.play"), LauncherConfig.DiscordPlayUrl),
+                 new PresenceButton("Discord", LauncherConfig.DiscordInviteUrl)]));
         }
         catch (Exception ex)
         {

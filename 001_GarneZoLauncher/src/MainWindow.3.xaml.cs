@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         {
             switch (action)
             {
-                case TrayAction.ToTray:
+                case TrayAction.HideToTray:
                     // The tray icon is created once and reused on later hides. Its exit callback
                     // is posted through the Dispatcher, so Close runs on the UI thread after the
                     // tray's own handler has returned.
@@ -37,7 +37,7 @@ public partial class MainWindow : Window
                     _ambient?.Pause(this);
                     Hide();
                     break;
-                case TrayAction.Show:
+                case TrayAction.Restore:
                     if (_tray != null)
                     {
                         _tray.Visible = false;
@@ -127,7 +127,7 @@ public partial class MainWindow : Window
         try { server = CurrentServer(); } catch (ServerConfigException) { }
         return new Updater(Http, UpdaterUrl, Paths, new ClientFingerprint(GameRoot), HashCache.Load(Paths.HashCachePath))
         {
-            ClientBaseUrl = App.ClientUrlOverride ?? "https://download.launcher.example/",
+            ClientBaseUrl = App.ClientUrlOverride ?? LauncherConfig.ClientUrl,
             Equivalent = (rel, file, entry, ct) => patcher != null && server != null
                 && string.Equals(PathUtil.Normalize(rel), patcher.Data.InstalledExe, StringComparison.OrdinalIgnoreCase)
                 && patcher.MatchesDelivered(file, entry, server, ct),
@@ -203,7 +203,7 @@ public partial class MainWindow : Window
                     break;
                 }
                 var plan = _plan;
-                if (plan == null || _updateState is not (UpdateGateState.Pending or UpdateGateState.ClientRestart or UpdateGateState.Done))
+                if (plan == null || _updateState is not (UpdateGateState.Pending or UpdateGateState.Restart or UpdateGateState.UpToDate))
                 {
                     break;
                 }
@@ -231,7 +231,7 @@ public partial class MainWindow : Window
                         break;
                     }
                     var downloading = UpdateGate.ToDownload(plan, inUse);
-                    wasInstall |= downloading.Client == ClientStatus.NotInstalled;
+                    wasInstall |= downloading.Client == ClientStatus.NeedsInstall;
                     var client = downloading.ClientPendingCount > 0;
                     if (!await RunUpdateAsync(downloading))
                     {
@@ -249,7 +249,7 @@ public partial class MainWindow : Window
                     clientInstalled |= client;
                     continue;
                 }
-                if (last == AutoUpdateAction.ClientRestart)
+                if (last == AutoUpdateAction.Restart)
                 {
                     RestartForUpdate(true);
                     break;
@@ -366,8 +366,8 @@ public partial class MainWindow : Window
             UpdAvailable.Text = remote.Version ?? "?";
             UpdPending.Text = _pendingCount.ToString();
             _updateState = _plan.PendingCount > 0 ? UpdateGateState.Pending
-                : _plan.NeedsRestart ? UpdateGateState.ClientRestart
-                : UpdateGateState.Done;
+                : _plan.NeedsRestart ? UpdateGateState.Restart
+                : UpdateGateState.UpToDate;
             UpdMessage.Text = _plan.PendingCount > 0 ? Loc.F("upd.msg.pending", _plan.PendingCount, FormatBytes(_plan.RemainingBytes))
                 : _plan.NeedsRestart ? Loc.T("upd.msg.done.restart")
                 : Loc.T("upd.msg.uptodate");
@@ -391,7 +391,7 @@ public partial class MainWindow : Window
         catch (UpdateIntegrityException ex)
         {
             _plan = null;
-            _updateState = UpdateGateState.FolderUnusable;
+            _updateState = UpdateGateState.Folder;
             _failText = () => Loc.T("play.err.folder");
             UpdMessage.Text = _failText();
             Log.Write("update check", ex);
@@ -422,7 +422,7 @@ public partial class MainWindow : Window
 
     private async void OnRetryUpdates(object sender, RoutedEventArgs e)
     {
-        if (_updateState == UpdateGateState.ClientRestart && _restartBlocked)
+        if (_updateState == UpdateGateState.Restart && _restartBlocked)
         {
             RestartForUpdate(false);
             return;
@@ -439,7 +439,7 @@ public partial class MainWindow : Window
         var folder = FolderMessage();
         if (folder != null)
         {
-            _updateState = UpdateGateState.FolderUnusable;
+            _updateState = UpdateGateState.Folder;
             _failText = () => folder;
             ShowUpdateMessage(folder);
             return false;
@@ -468,7 +468,7 @@ public partial class MainWindow : Window
         }
 
         _updating = true;
-        _updateState = UpdateGateState.Installing;
+        _updateState = UpdateGateState.Downloading;
         // The source is kept in a field so Cancel can reach it, and in a local so the catch filter
         // tests this run's token and not a newer one.
         var cts = _updateCts = new CancellationTokenSource();
@@ -511,7 +511,7 @@ public partial class MainWindow : Window
         }
         catch (OperationCanceledException) when (cts.IsCancellationRequested)
         {
-            _updateState = UpdateGateState.Cancelled;
+            _updateState = UpdateGateState.Paused;
             ShowUpdateMessage(Loc.T("upd.msg.cancelled"));
             return false;
         }
@@ -530,7 +530,7 @@ public partial class MainWindow : Window
             var unusable = FolderMessage();
             if (unusable != null)
             {
-                _updateState = UpdateGateState.FolderUnusable;
+                _updateState = UpdateGateState.Folder;
                 _failText = () => unusable;
                 ShowUpdateMessage(unusable);
                 return false;

@@ -177,10 +177,10 @@ public partial class MainWindow : Window
     private void RefreshPlayButton()
     {
         // Restart is offered only when an update is ready to restart and the restart was blocked.
-        bool restart = _updateState == UpdateGateState.ReadyToRestart && _restartBlocked;
+        bool restart = _updateState == UpdateGateState.Restart && _restartBlocked;
         RetryButton.Visibility = !_updating && (restart ||
-            _updateState is UpdateGateState.Offline or UpdateGateState.RefusedTooOld
-                or UpdateGateState.RollbackOffered or UpdateGateState.RetryAvailable)
+            _updateState is UpdateGateState.Offline or UpdateGateState.Refused
+                or UpdateGateState.Failed or UpdateGateState.Paused)
             ? Visibility.Visible : Visibility.Collapsed;
         RestartButton.Visibility = restart ? Visibility.Visible : Visibility.Collapsed;
     }
@@ -191,15 +191,15 @@ public partial class MainWindow : Window
     {
         // A plan that knows about the client wins; otherwise the game folder on disk decides.
         if (_plan is { HasClient: true } plan) return plan.Client;
-        return ClientRules.IsInstall(GameRoot) ? ClientStatus.UpToDate : ClientStatus.Download;
+        return ClientRules.IsInstall(GameRoot) ? ClientStatus.Ready : ClientStatus.NeedsInstall;
     }
 
     private void RefreshChips()
     {
         (ClientChip.Text, ClientDot.Fill) = ClientState() switch
         {
-            ClientStatus.Download => (Loc.T("chip.notinstalled"), Danger),
-            ClientStatus.Repatch => (Loc.T("chip.outdated"), Amber),
+            ClientStatus.NeedsInstall => (Loc.T("chip.notinstalled"), Danger),
+            ClientStatus.NeedsUpdate => (Loc.T("chip.outdated"), Amber),
             _ => (Loc.T("chip.ok"), OkBrush)
         };
         // An empty safety message means the check has not reported yet.
@@ -215,13 +215,13 @@ public partial class MainWindow : Window
         }
         (UpdateChip.Text, UpdateDot.Fill) = _updateState switch
         {
-            UpdateGateState.Current => (Loc.T("chip.uptodate"), OkBrush),
-            UpdateGateState.DownloadRequired or UpdateGateState.DownloadRecommended or
-                UpdateGateState.RollbackOffered or UpdateGateState.RetryAvailable =>
+            UpdateGateState.UpToDate => (Loc.T("chip.uptodate"), OkBrush),
+            UpdateGateState.Pending or UpdateGateState.Downloading or
+                UpdateGateState.Failed or UpdateGateState.Paused =>
                 (Loc.F("chip.pending", _pendingCount), Gold),
-            UpdateGateState.ReadyToRestart => (Loc.T("chip.restart"), Amber),
+            UpdateGateState.Restart => (Loc.T("chip.restart"), Amber),
             UpdateGateState.Offline => (Loc.T("chip.offline"), PaperFaint),
-            UpdateGateState.RefusedTooOld or UpdateGateState.RefusedStale =>
+            UpdateGateState.Refused or UpdateGateState.Folder =>
                 (Loc.T("chip.refused"), Danger),
             _ => (Loc.T("chip.checking"), PaperFaint)
         };
@@ -255,7 +255,7 @@ public partial class MainWindow : Window
         return (text, status.Level switch
         {
             StatusLevel.Good => OkBrush,
-            StatusLevel.Warn => Amber,
+            StatusLevel.Fair => Amber,
             _ => Danger
         });
     }

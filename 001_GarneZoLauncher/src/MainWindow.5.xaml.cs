@@ -40,9 +40,9 @@ public partial class MainWindow
 
         var refusals = new (string What, Core.LauncherLoginResult Result)[]
         {
-            ("invalid", new(Core.LoginOutcome.Refused, null, "", Core.LoginFailure.InvalidCredentials)),
-            ("maintenance", new(Core.LoginOutcome.Unavailable, null, "", Core.LoginFailure.Maintenance, Message: "maintenance")),
-            ("network", new(Core.LoginOutcome.Unavailable, null, "", Core.LoginFailure.NetworkError)),
+            ("invalid", new(Core.LoginOutcome.InvalidCredentials, null, "", Core.LoginFailure.None)),
+            ("maintenance", new(Core.LoginOutcome.Failed, null, "", Core.LoginFailure.Maintenance, Reason: "maintenance")),
+            ("network", new(Core.LoginOutcome.Failed, null, "", Core.LoginFailure.Network)),
         };
         // Each state of the sign-in card is checked for fit: the filled form and the
         // refusals in each language, then a long maintenance notice in the languages
@@ -63,7 +63,7 @@ public partial class MainWindow
             // all three, so their screenshots and fit lines appear only for en and es.
             foreach (var (what, result) in name == "ko" ? refusals.Take(1) : refusals)
             {
-                var step = Core.LoginPlay.Decide(result, launcherLogin: true, portalLogin: false);
+                var step = Core.LoginPlay.Decide(result, protocolKeyRequired: true);
                 // A step that asks to reprompt clears the password first, so the screenshot shows
                 // the card as it would look after that refusal.
                 LauncherEdit(() => { if (step.Reprompt) PasswordBox.Clear(); });
@@ -148,8 +148,6 @@ public partial class MainWindow
         using var fs = System.IO.File.Create(path);
         enc.Save(fs);
     }
-
-    private sealed record CharacterRow(string Name, string ClassName, System.Windows.Media.ImageSource? Portrait, string Line, string Power, string Spoken, string Detail, string Region, string RealmName, System.Windows.Visibility RegionVisibility);
 
     private static readonly string LauncherDir = System.AppContext.BaseDirectory;
     private static readonly string DataDir = System.IO.Path.Combine(LauncherDir, "data");

@@ -45,7 +45,7 @@ public partial class MainWindow : Window
 
     private IReadOnlyList<RegionFront> _regions = Array.Empty<RegionFront>();
 
-    private IReadOnlyList<(RegionFront Region, ServiceStatus Status)> _regionStatus =
+    private IReadOnlyList<(RegionFront Front, ServiceStatus Status)> _regionStatus =
         Array.Empty<(RegionFront, ServiceStatus)>();
     private readonly ServiceProbe _probe = new();
     private readonly CancellationTokenSource _statusCts = new();
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
         NormalizeReel();
         // Shown before InitializeComponent finishes layout so the first frame already has the home
         // art.
-        ShowArt(HomeArt, fill: false, reveal: true);   // before layout so the start frame is known
+        ShowArt(HomeArt, animate: false, wait: true);   // before layout so the start frame is known
         _settings = LauncherSettings.Load(SettingsPath);
         ApplyLanguage(_settings.Language);
         Loc.Instance.PropertyChanged += (_, _) => RefreshTexts();
@@ -329,7 +329,7 @@ public partial class MainWindow : Window
         try
         {
             // Silent and blocking.
-            await AutoUpdateAsync(blocking: true);
+            await AutoUpdateAsync();
             // The launch stops when updates block play or the folder is not a game install; the
             // message prefers the gate reason, then the install reason.
             if (!UpdateGate.CanPlay(_updateState, _plan) || !ClientRules.IsInstall(GameRoot))
