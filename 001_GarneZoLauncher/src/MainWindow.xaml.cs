@@ -303,6 +303,7 @@ public partial class MainWindow : Window
             catch (ServerConfigException ex) { Log.Write("server config", ex.Message); }
         }
         ClearLoginError();
+        DropSession(1); _characters = null;
         ForgetAccount("");
         AccountBox.Focus();
     }

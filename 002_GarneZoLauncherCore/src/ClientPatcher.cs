@@ -83,6 +83,9 @@ public sealed class ClientPatcher
     // The same line LauncherTicket rewrites: the value runs to a quote or the line end.
     private static readonly Regex ServerInfoLine = new("(?m)^(\\s*ServerInfoURL\\s*=\\s*\"?)([^\"\\r\\n]*)", RegexOptions.CultureInvariant);
 
+    // The ticket segment LauncherTicket puts into that line's URL.
+    private static readonly Regex TicketInUrl = new("(?m)^\\s*ServerInfoURL\\s*=.*/l/([A-Za-z0-9_-]+)/serverinfo/serverinfo\\.json", RegexOptions.CultureInvariant);
+
     public ClientPatchData Data { get; }
 
     public ClientPatcher(ClientPatchData data) => Data = data;
@@ -237,9 +240,12 @@ public sealed class ClientPatcher
             Replace(path, BuildPatchedFile(fp, File.ReadAllBytes(KeepPristine(path))));
         }
         var ini = PathUtil.Combine(root, Data.BuildVersion.Path);
+        // A launcher ticket already written for this start stays in the URL.
+        var ticket = TicketInUrl.Match(Encoding.Latin1.GetString(File.ReadAllBytes(ini)));
         // Latin-1 round-trips every byte, so the rest of the ini (and a BOM) stays as it was.
         var text = Encoding.Latin1.GetString(File.ReadAllBytes(KeepPristine(ini)));
-        Replace(ini, Encoding.Latin1.GetBytes(SetServerInfoUrl(text, server.ServerInfoUrl)));
+        var patched = Encoding.Latin1.GetBytes(SetServerInfoUrl(text, server.ServerInfoUrl));
+        Replace(ini, ticket.Success ? LauncherTicket.Apply(patched, ticket.Groups[1].Value) : patched);
     }
 
     /// <summary>

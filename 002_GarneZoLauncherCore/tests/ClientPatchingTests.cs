@@ -80,4 +80,18 @@ public sealed class ClientPatchingTests : IDisposable
         Assert.True(_patcher.Inspect(_f.Game, Server) is { Installed: true, Ready: false, CanPatchLocally: false });
         Assert.Throws<InvalidDataException>(() => _patcher.Apply(_f.Game, Server, "en"));
     }
+
+    [Fact]
+    public void Apply_keeps_the_ticket_a_sign_in_wrote_before_the_patch()
+    {
+        Install(Stock(), OldIni);
+        var ini = PathUtil.Combine(_f.Game, Ini);
+        var ticket = new string('k', 24);
+        LauncherTicket.Write(ini, ticket);
+
+        _patcher.Apply(_f.Game, Server, "en");
+
+        Assert.Contains(LauncherTicket.WithTicket(Server.ServerInfoUrl, ticket), File.ReadAllText(ini));
+        Assert.True(_patcher.Inspect(_f.Game, Server).Ready);
+    }
 }
