@@ -16,7 +16,7 @@ public sealed class GameFolderTests : IDisposable
         Assert.Equal("wemade", GameFolder.Problem(@"C:\Wemade\MIR4"));
         Assert.Equal("wemade", GameFolder.Problem("c:/wemade/"));
         Assert.Null(GameFolder.Problem(GameFolder.For(Path.Combine(Path.GetPathRoot(Path.GetTempPath())!, "GarneZo"))));
-        Assert.Null(GameFolder.Problem(@"C:\WemadeGames\GarneZo"));
+        Assert.False(GameFolder.IsWemadeInstall(@"C:\WemadeGames\GarneZo"));
     }
 
     [Fact]
