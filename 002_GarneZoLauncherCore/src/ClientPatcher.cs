@@ -80,10 +80,7 @@ public sealed class ClientPatcher
 {
     public const string OrigSuffix = ".orig";
 
-    // The same line LauncherTicket rewrites: the value runs to a quote or the line end.
-    private static readonly Regex ServerInfoLine = new("(?m)^(\\s*ServerInfoURL\\s*=\\s*\"?)([^\"\\r\\n]*)", RegexOptions.CultureInvariant);
-
-    // The ticket segment LauncherTicket puts into that line's URL.
+    // The ticket segment LauncherTicket puts into the ServerInfoURL line's URL.
     private static readonly Regex TicketInUrl = new("(?m)^\\s*ServerInfoURL\\s*=.*/l/([A-Za-z0-9_-]+)/serverinfo/serverinfo\\.json", RegexOptions.CultureInvariant);
 
     public ClientPatchData Data { get; }
@@ -134,7 +131,7 @@ public sealed class ClientPatcher
     /// <exception cref="InvalidDataException">no single ServerInfoURL line</exception>
     public static string SetServerInfoUrl(string iniText, string url)
     {
-        var lines = ServerInfoLine.Matches(iniText);
+        var lines = LauncherTicket.LineRx.Matches(iniText);
         if (lines.Count != 1)
             throw new InvalidDataException("buildversion.ini has no single ServerInfoURL line");
         var value = lines[0].Groups[2];
@@ -203,7 +200,7 @@ public sealed class ClientPatcher
             else
             {
                 var text = Encoding.Latin1.GetString(File.ReadAllBytes(ini));
-                var lines = ServerInfoLine.Matches(text);
+                var lines = LauncherTicket.LineRx.Matches(text);
                 if (lines.Count != 1)
                 {
                     ready = canPatch = false;

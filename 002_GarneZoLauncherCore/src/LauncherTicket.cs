@@ -149,5 +149,5 @@ public static class LauncherTicket
 
     // Group 1 is the key and optional opening quote, group 2 the URL value up
     // to a closing quote or the end of the line.
-    private static readonly Regex LineRx = new("(?m)^(\\s*ServerInfoURL\\s*=\\s*\"?)([^\"\\r\\n]*)", RegexOptions.CultureInvariant);
+    internal static readonly Regex LineRx = new("(?m)^(\\s*ServerInfoURL\\s*=\\s*\"?)([^\"\\r\\n]*)", RegexOptions.CultureInvariant);
 }
