@@ -178,8 +178,9 @@ public sealed class ClientPatcher
                 var current = File.ReadAllBytes(path);
                 try
                 {
-                    if (!BuildPatchedFile(fp, File.ReadAllBytes(Pristine(path))).AsSpan().SequenceEqual(current)
-                        && !BuildPatchedFile(fp, current).AsSpan().SequenceEqual(current))
+                    // The edits are fixed writes, so a patched file (delivered or patched here) is
+                    // one that patching again leaves as it is.
+                    if (!BuildPatchedFile(fp, current).AsSpan().SequenceEqual(current))
                     {
                         ready = false;
                         problems.Add(fp.Path + ": not patched");
