@@ -58,7 +58,7 @@ public sealed record ClientPatchData(
 /// <summary>The client's buildversion.ini, whose ServerInfoURL line names the server.</summary>
 public sealed record BuildVersionPatch(string Path);
 
-/// <summary>One patched file: bytes written at fixed offsets of the pristine original.</summary>
+/// <summary>One patched file: bytes written at fixed offsets.</summary>
 public sealed record FilePatch(string Path, IReadOnlyList<ByteEdit> Edits);
 
 /// <summary>Hex bytes written at an offset; the file keeps its size.</summary>
@@ -72,9 +72,10 @@ public sealed record ClientPatchState(bool Ready, bool Installed, bool CanPatchL
 
 /// <summary>
 /// Points a client at a server: the login URL in the exe's login slots, the server-info URL in
-/// buildversion.ini, and the file patches. Every patch is computed from the pristine original
-/// (a <c>.orig</c> copy when there is one), so patching again for another server or language never
-/// patches a patched file.
+/// buildversion.ini, and the file patches. Each patch is a set of fixed writes built from the file
+/// as it is now, so patching again for another server or language, or after an update replaced a
+/// file, gives the right bytes. The first patch of a file keeps a <c>.orig</c> copy, which
+/// <see cref="ClientTreeBuilder"/> reads as the reference folder's pristine source.
 /// </summary>
 public sealed class ClientPatcher
 {
@@ -155,13 +156,12 @@ public sealed class ClientPatcher
         {
             var exePath = PathUtil.Combine(root, Data.InstalledExe);
             var exe = File.ReadAllBytes(exePath);
-            var pristine = File.ReadAllBytes(Pristine(exePath));
             if (!SlotsHoldServer(exe, server))
             {
                 ready = false;
                 problems.Add(Data.InstalledExe + ": not patched for " + server.Host);
             }
-            if (pristine.Length != exe.Length || Data.LoginSlots.Any(o => o < 0 || o + ServerTarget.LoginSlot > pristine.Length))
+            if (Data.LoginSlots.Any(o => o < 0 || o + ServerTarget.LoginSlot > exe.Length))
             {
                 canPatch = false;
                 problems.Add(Data.InstalledExe + ": the login slots do not fit this exe");
@@ -225,8 +225,8 @@ public sealed class ClientPatcher
 
     /// <summary>
     /// Patches the game folder for <paramref name="server"/> in <paramref name="language"/>: the exe,
-    /// the file patches and buildversion.ini, each from its pristine original, which is first kept
-    /// as a <c>.orig</c> copy beside it.
+    /// the file patches and buildversion.ini, each from the file as it is now. The first time a file
+    /// is patched, a <c>.orig</c> copy of it is kept beside it.
     /// </summary>
     public void Apply(string root, ServerTarget server, string language)
     {
@@ -238,10 +238,10 @@ public sealed class ClientPatcher
             Replace(path, BuildPatchedFile(fp, File.ReadAllBytes(KeepPristine(path))));
         }
         var ini = PathUtil.Combine(root, Data.BuildVersion.Path);
-        // A launcher ticket already written for this start stays in the URL.
-        var ticket = TicketInUrl.Match(Encoding.Latin1.GetString(File.ReadAllBytes(ini)));
         // Latin-1 round-trips every byte, so the rest of the ini (and a BOM) stays as it was.
         var text = Encoding.Latin1.GetString(File.ReadAllBytes(KeepPristine(ini)));
+        // A launcher ticket already written for this start stays in the URL.
+        var ticket = TicketInUrl.Match(text);
         var patched = Encoding.Latin1.GetBytes(SetServerInfoUrl(text, server.ServerInfoUrl));
         Replace(ini, ticket.Success ? LauncherTicket.Apply(patched, ticket.Groups[1].Value) : patched);
     }
@@ -279,15 +279,13 @@ public sealed class ClientPatcher
         });
     }
 
-    private static string Pristine(string path) => File.Exists(path + OrigSuffix) ? path + OrigSuffix : path;
-
-    /// <summary>The pristine copy's path, made from the file itself the first time it is patched.</summary>
+    /// <summary>Returns <paramref name="path"/>, first keeping a <c>.orig</c> copy of it when there is none.</summary>
     private static string KeepPristine(string path)
     {
         var orig = path + OrigSuffix;
         if (!File.Exists(orig))
             File.Copy(path, orig);
-        return orig;
+        return path;
     }
 
     /// <summary>Through a temp file and a rename, so the game never reads a half-written file.</summary>

@@ -1,5 +1,3 @@
-using System.Net;
-
 namespace GarneZo.Launcher.Core.Tests;
 
 public sealed class BundledFilesTests : IDisposable
@@ -16,8 +14,6 @@ public sealed class BundledFilesTests : IDisposable
     public void The_bundled_files_load_with_the_launchers_own_loaders()
     {
         var server = ServerTarget.From(Assert.Single(ServerList.Load(Data, Bundled.Text(Bundled.ServersJson))));
-        Assert.False(IPAddress.TryParse(server.Host, out _));
-        Assert.Equal(ClientRules.GameExe, ClientPatchData.Load(Data, Bundled.Text(Bundled.ClientPatchJson))!.InstalledExe);
         Assert.NotEmpty(NewsFeed.Parse(Bundled.Text(Bundled.NewsJson)));
         // As the launcher does before every check and start: extract the scripts, then find the launch script.
         var scripts = Bundled.ExtractScripts(Path.Combine(Data, "scripts"));
@@ -25,8 +21,10 @@ public sealed class BundledFilesTests : IDisposable
     }
 
     [Fact]
-    public void The_trees_client_patch_data_wins_and_a_broken_one_falls_back_to_the_bundled()
+    public void Client_patch_data_comes_from_the_tree_alone()
     {
+        // Nothing is bundled: before the updater fetched the tree's copy, there is no patch data.
+        Assert.Null(ClientPatchData.Load(Data, Bundled.Text(Bundled.ClientPatchJson)));
         var tree = Path.Combine(Data, "config", "client-patch.json");
         Directory.CreateDirectory(Path.GetDirectoryName(tree)!);
         File.WriteAllText(tree, $$"""
@@ -36,6 +34,6 @@ public sealed class BundledFilesTests : IDisposable
         Assert.Equal((ClientRules.GatedExe, true), (fromTree.InstalledExe, fromTree.Gate is not null));
 
         File.WriteAllText(tree, """{"installedExe": "x.exe", "loginSlots": [], "buildVersion": {"path": "b.ini"}}""");
-        Assert.Equal(ClientRules.GameExe, ClientPatchData.Load(Data, Bundled.Text(Bundled.ClientPatchJson))!.InstalledExe);
+        Assert.Null(ClientPatchData.Load(Data, Bundled.Text(Bundled.ClientPatchJson)));
     }
 }

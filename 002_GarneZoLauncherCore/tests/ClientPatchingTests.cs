@@ -49,6 +49,23 @@ public sealed class ClientPatchingTests : IDisposable
     }
 
     [Fact]
+    public void Patching_after_an_update_replaced_the_exe_keeps_the_newer_exe()
+    {
+        Install(Stock(), OldIni);
+        _patcher.Apply(_f.Game, Server, "en");
+        // An update puts a newer, unpatched exe of another size in place.
+        byte[] newer = [.. Stock(first: 7), .. new byte[64]];
+        _f.Put(Exe, newer);
+
+        _patcher.Apply(_f.Game, Server, "en");
+
+        var exe = File.ReadAllBytes(PathUtil.Combine(_f.Game, Exe));
+        Assert.Equal(_patcher.BuildPatchedExe(newer, Server, "en"), exe);
+        var state = _patcher.Inspect(_f.Game, Server);
+        Assert.True(state.Ready, string.Join("; ", state.Problems));
+    }
+
+    [Fact]
     public void A_delivered_exe_patched_here_in_another_language_still_plans_as_delivered()
     {
         // Delivered as ClientTreeBuilder builds it: language "en".
