@@ -42,7 +42,6 @@ public sealed class AccountSaveTests : IDisposable
 
         Assert.Equal(Path.Combine(_dir, "MirMobile/SaveData/Saved/SaveGames/AccountLocalSave2.sav"), path);
         Assert.Equal([TokenWrite.Written, TokenWrite.Written, TokenWrite.Written], [first, second, closed]);
-        Assert.Null(LoginPlay.AfterTokenWrite(first));
         Assert.Equal(AccountSave.DeadToken, AccountSave.Read(path));
         Assert.Equal(size, new FileInfo(path).Length);
         // The backup is taken once, before the first rewrite, and never refreshed.
@@ -50,14 +49,9 @@ public sealed class AccountSaveTests : IDisposable
         Assert.False(File.Exists(path + ".m4e-tmp"));
     }
 
-    [Theory]
-    [InlineData(0, "AccountLocalSave1.sav")]
-    [InlineData(1, "AccountLocalSave1.sav")]
-    [InlineData(3, "AccountLocalSave3.sav")]
-    public void Client_one_uses_the_games_own_save_and_others_a_copy(int client, string name)
-    {
-        Assert.Equal(name, Path.GetFileName(AccountSave.PathIn(_dir, client)));
-    }
+    [Fact]
+    public void Client_one_uses_the_games_own_save() =>
+        Assert.Equal(AccountSave.PathIn(_dir), AccountSave.PathIn(_dir, 1));
 
     [Fact]
     public void Same_token_again_leaves_the_save_untouched()

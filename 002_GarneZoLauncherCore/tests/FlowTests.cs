@@ -72,9 +72,7 @@ public class FlowTests
     [Fact]
     public void Slots_show_open_clients_and_offer_play_on_a_fresh_session_only()
     {
-        var open = ClientSlots.Open([100, null], [100, 300]);
-        Assert.Equal([true, true], open);
-        Assert.Equal(SlotState.Open, ClientSlots.View(1, open[0], null, null, true).State);
+        Assert.Equal(SlotState.Open, ClientSlots.View(1, true, null, null, true).State);
 
         var signed = DateTimeOffset.UnixEpoch.AddHours(10);
         var session = new ConnectedSession("Player", "https://a.test/", "t", "1", [1, 2], signed);

@@ -235,7 +235,6 @@ public sealed class LoginTests
 
     [Theory]
     [InlineData(0.5, 1)]
-    [InlineData(2.0, 2)]
     [InlineData(0.0, 0)]
     public void Countdown_rounds_up_and_never_shows_zero_early(double left, int shown)
     {

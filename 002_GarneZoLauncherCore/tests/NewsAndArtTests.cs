@@ -21,7 +21,7 @@ public sealed class NewsAndArtTests : IDisposable
     [Fact]
     public async Task News_loads_from_the_site_caches_it_and_links_on_the_site()
     {
-        var http = new HttpClient(new Fake(r => r.RequestUri!.ToString() == LauncherConfig.SiteUrl + LauncherConfig.NewsPath
+        var http = new HttpClient(new SignInHandler(r => r.RequestUri!.ToString() == LauncherConfig.SiteUrl + LauncherConfig.NewsPath
             ? Ok(Site) : new HttpResponseMessage(HttpStatusCode.NotFound)));
         var (items, source) = await NewsFeed.LoadAsync(http, LauncherConfig.SiteUrl, _data, null);
 
@@ -41,14 +41,14 @@ public sealed class NewsAndArtTests : IDisposable
     public async Task News_falls_back_to_cache_then_bundled_then_nothing()
     {
         const string bundled = """{"items":[{"title":"Bundled","body":"b"}]}""";
-        var down = new HttpClient(new Fake(_ => throw new HttpRequestException("offline")));
+        var down = new HttpClient(new SignInHandler(_ => throw new HttpRequestException("offline")));
         Assert.Equal(("Bundled", NewsSource.Bundled), Titles(await NewsFeed.LoadAsync(down, LauncherConfig.SiteUrl, _data, bundled)));
         Assert.Equal(NewsSource.None, (await NewsFeed.LoadAsync(null, null, _data, "{broken")).Source);
 
-        var good = new HttpClient(new Fake(_ => Ok(Site)));
+        var good = new HttpClient(new SignInHandler(_ => Ok(Site)));
         await NewsFeed.LoadAsync(good, LauncherConfig.SiteUrl, _data, bundled);
         // A feed that does not parse leaves the cache as it was.
-        var garbled = new HttpClient(new Fake(_ => Ok("<html>")));
+        var garbled = new HttpClient(new SignInHandler(_ => Ok("<html>")));
         Assert.Equal(("Patch,Old", NewsSource.Cache), Titles(await NewsFeed.LoadAsync(garbled, LauncherConfig.SiteUrl, _data, bundled)));
         Assert.Equal(NewsSource.Cache, (await NewsFeed.LoadAsync(down, LauncherConfig.SiteUrl, _data, bundled)).Source);
     }
@@ -84,7 +84,7 @@ public sealed class NewsAndArtTests : IDisposable
     public async Task Art_syncs_every_file_once_into_the_data_folder()
     {
         var asked = new List<string>();
-        var http = new HttpClient(new Fake(r => { asked.Add(r.RequestUri!.AbsolutePath); return Ok(Image(r.RequestUri.AbsolutePath)); }));
+        var http = new HttpClient(new SignInHandler(r => { asked.Add(r.RequestUri!.AbsolutePath); return Ok(Image(r.RequestUri.AbsolutePath)); }));
         var now = DateTime.UtcNow;
 
         Assert.Equal(RemoteArt.Files.Count, await RemoteArt.SyncAsync(http, LauncherConfig.SiteUrl, _data, now));
@@ -101,7 +101,7 @@ public sealed class NewsAndArtTests : IDisposable
     public async Task Art_keeps_the_last_good_copy_when_a_fetch_is_refused()
     {
         var now = DateTime.UtcNow;
-        await RemoteArt.SyncAsync(new HttpClient(new Fake(r => Ok(Image(r.RequestUri!.AbsolutePath)))), LauncherConfig.SiteUrl, _data, now);
+        await RemoteArt.SyncAsync(new HttpClient(new SignInHandler(r => Ok(Image(r.RequestUri!.AbsolutePath)))), LauncherConfig.SiteUrl, _data, now);
         var later = now + RemoteArt.MaxAge + TimeSpan.FromMinutes(1);
         Func<HttpResponseMessage>[] bad =
         [
@@ -110,10 +110,10 @@ public sealed class NewsAndArtTests : IDisposable
             () => Ok(new byte[RemoteArt.MaxBytes + 1]),
         ];
         foreach (var reply in bad)
-            Assert.Equal(0, await RemoteArt.SyncAsync(new HttpClient(new Fake(_ => reply())), LauncherConfig.SiteUrl, _data, later));
-        Assert.Equal(0, await RemoteArt.SyncAsync(new HttpClient(new Fake(_ => throw new HttpRequestException())), LauncherConfig.SiteUrl, _data, later));
+            Assert.Equal(0, await RemoteArt.SyncAsync(new HttpClient(new SignInHandler(_ => reply())), LauncherConfig.SiteUrl, _data, later));
+        Assert.Equal(0, await RemoteArt.SyncAsync(new HttpClient(new SignInHandler(_ => throw new HttpRequestException())), LauncherConfig.SiteUrl, _data, later));
         Assert.Equal(Image(".png"), File.ReadAllBytes(RemoteArt.LocalPath(_data, "classes/emblem-1.png")));
-        Assert.Equal(0, await RemoteArt.SyncAsync(new HttpClient(new Fake(r => Ok(Image(r.RequestUri!.AbsolutePath)))), "https://other.test/", _data, later));
+        Assert.Equal(0, await RemoteArt.SyncAsync(new HttpClient(new SignInHandler(r => Ok(Image(r.RequestUri!.AbsolutePath)))), "https://other.test/", _data, later));
     }
 
     [Theory]
@@ -132,10 +132,4 @@ public sealed class NewsAndArtTests : IDisposable
 
     static HttpResponseMessage Ok(string body) => new(HttpStatusCode.OK) { Content = new StringContent(body) };
     static HttpResponseMessage Ok(byte[] body) => new(HttpStatusCode.OK) { Content = new ByteArrayContent(body) };
-}
-
-file sealed class Fake(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-{
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-        Task.FromResult(answer(request));
 }

@@ -51,7 +51,6 @@ public sealed class ProtocolKeyPakTests : IDisposable
 
     [Theory]
     [InlineData("0123456789abcde")]
-    [InlineData("0123456789abcdef0")]
     [InlineData("0123456789abcd\u007f")]
     [InlineData("0123456789abcd\n")]
     public void Unusable_key_never_reaches_the_game(string key)

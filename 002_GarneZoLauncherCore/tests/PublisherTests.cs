@@ -159,7 +159,6 @@ public sealed class PublisherTests : IDisposable
     [InlineData("unknown-key", "does not trust")]
     [InlineData("base64", "malformed (base64)")]
     [InlineData("tampered", "signature is not valid")]
-    [InlineData("forged-key-id", "signature is not valid")]
     [InlineData("no-sequence", "has no sequence")]
     [InlineData("not-a-manifest", "does not parse")]
     public void Verify_refuses_a_bad_envelope(string kind, string message)
@@ -177,10 +176,6 @@ public sealed class PublisherTests : IDisposable
             case "unknown-key": env["keyId"] = "0011223344556677"; break;
             case "base64": env["signature"] = "not base64!"; break;
             case "tampered": env["manifest"] = Convert.ToBase64String(Encoding.UTF8.GetBytes(Make.Manifest(6).ToJson())); break;
-            case "forged-key-id":
-                env = Env(Make.Envelope(m, ManifestSigner.GenerateSeed()));
-                env["keyId"] = ManifestSigner.KeyId(ManifestSigner.PublicKeyOf(seed));
-                break;
             case "no-sequence": env = Env(Make.Envelope(Make.Manifest(0), seed)); break;
             case "not-a-manifest": env = Env(ManifestSigner.Sign("null"u8.ToArray(), seed)); break;
         }

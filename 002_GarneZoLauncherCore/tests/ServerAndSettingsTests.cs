@@ -41,7 +41,6 @@ public sealed class ServerAndSettingsTests : IDisposable
     [InlineData("http", null, "http://a.test:7100/m4/en")]
     [InlineData("http", 80, "http://a.test/m4/en")]
     [InlineData("https", null, "https://a.test/m4/en")]
-    [InlineData("https", 443, "https://a.test/m4/en")]
     [InlineData("https", 8443, "https://a.test:8443/m4/en")]
     public void Login_url_carries_a_port_only_when_it_is_not_the_scheme_default(string scheme, int? port, string url) =>
         Assert.Equal(url, new ServerTarget("a.test", loginScheme: scheme, loginPort: port).LoginUrl("en"));

@@ -16,7 +16,7 @@ public class ServiceProbeTests
     {
         var clock = new Clock();
         var asked = new List<string>();
-        var probe = new ServiceProbe(new HttpClient(new Fake(r =>
+        var probe = new ServiceProbe(new HttpClient(new SignInHandler(r =>
         {
             asked.Add($"{r.Method} {r.RequestUri}");
             clock.Ms += r.RequestUri!.Host.StartsWith("download") ? 40 : 180;
@@ -61,7 +61,7 @@ public class ServiceProbeTests
     {
         var clock = new Clock();
         int n = 0;
-        var twice = new ServiceProbe(new HttpClient(new Fake(_ =>
+        var twice = new ServiceProbe(new HttpClient(new SignInHandler(_ =>
         {
             clock.Ms += ++n == 1 ? 150 : 70;
             return new HttpResponseMessage(HttpStatusCode.InternalServerError);
@@ -69,14 +69,14 @@ public class ServiceProbeTests
         Assert.Equal(70, (await twice.ProbeAsync(new Uri("https://h.test/"))).LatencyMs);
 
         n = 0;
-        var secondFails = new ServiceProbe(new HttpClient(new Fake(_ =>
+        var secondFails = new ServiceProbe(new HttpClient(new SignInHandler(_ =>
         {
             if (++n == 2) throw new HttpRequestException("reset");
             clock.Ms += 120; return new HttpResponseMessage(HttpStatusCode.OK);
         })), clock);
         Assert.Equal(new ServiceStatus(true, 120), await secondFails.ProbeAsync(new Uri("https://h.test/")));
 
-        var down = new ServiceProbe(new HttpClient(new Fake(_ => throw new HttpRequestException("refused"))), clock);
+        var down = new ServiceProbe(new HttpClient(new SignInHandler(_ => throw new HttpRequestException("refused"))), clock);
         Assert.Equal(ServiceStatus.Offline, await down.ProbeAsync(new Uri("https://h.test/")));
     }
 
@@ -107,8 +107,8 @@ public class ServiceProbeTests
             Reply(Regions + new string(' ', RegionFront.MaxReplyChars)),
         ];
         foreach (var reply in replies)
-            Assert.Empty(await new ServiceProbe(new HttpClient(new Fake(_ => reply))).RegionsAsync(game));
-        Assert.Empty(await new ServiceProbe(new HttpClient(new Fake(_ => throw new HttpRequestException()))).RegionsAsync(game));
+            Assert.Empty(await new ServiceProbe(new HttpClient(new SignInHandler(_ => reply))).RegionsAsync(game));
+        Assert.Empty(await new ServiceProbe(new HttpClient(new SignInHandler(_ => throw new HttpRequestException()))).RegionsAsync(game));
     }
 
     [Fact]
@@ -138,12 +138,6 @@ public class ServiceProbeTests
         Assert.Empty(RegionFront.Parse(JsonDocument.Parse(json).RootElement));
 
     static HttpResponseMessage Reply(string body) => new(HttpStatusCode.OK) { Content = new StringContent(body) };
-}
-
-file sealed class Fake(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
-{
-    protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct) =>
-        Task.FromResult(answer(request));
 }
 
 /// <summary>Milliseconds that a test advances by hand, so latencies are exact.</summary>

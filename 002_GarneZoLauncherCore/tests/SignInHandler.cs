@@ -3,8 +3,8 @@ using System.Net;
 namespace GarneZo.Launcher.Core.Tests;
 
 /// <summary>
-/// Answers the sign-in requests from a script and records what was sent, so the clients'
-/// classification is tested without any network.
+/// Answers requests from a script and records what was sent, so the clients' classification
+/// (sign-in, probes, news and art) is tested without any network.
 /// </summary>
 internal sealed class SignInHandler(Func<HttpRequestMessage, HttpResponseMessage> answer) : HttpMessageHandler
 {

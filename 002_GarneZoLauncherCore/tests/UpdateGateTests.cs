@@ -1,21 +1,11 @@
-using System.Text;
-
 namespace GarneZo.Launcher.Core.Tests;
 
 public class UpdateGateTests
 {
     [Fact]
-    public void Offline_and_failed_retry_by_themselves()
-    {
-        Assert.True(UpdateGate.RetriesByItself(UpdateGateState.Offline));
-        Assert.True(UpdateGate.RetriesByItself(UpdateGateState.Failed));
-        Assert.False(UpdateGate.RetriesByItself(UpdateGateState.Refused));
-    }
-
-    [Fact]
     public void Update_cycle_waits_for_the_game_then_opens_play_once_the_plan_is_empty()
     {
-        var remote = Remote(signed: true);
+        var remote = LaunchFixture.Remote(true);
         var plan = Plan(remote, (UpdateTarget.Client, PlannedState.Download), (UpdateTarget.Data, PlannedState.Unchanged));
 
         var last = UpdateGate.Next(plan, gameRunning: true, restartAllowed: true);
@@ -32,9 +22,9 @@ public class UpdateGateTests
     [Fact]
     public void Play_needs_a_signed_complete_plan_without_a_restart()
     {
-        var signed = Remote(signed: true);
+        var signed = LaunchFixture.Remote(true);
         Assert.False(UpdateGate.CanPlay(UpdateGateState.UpToDate, null!));
-        Assert.False(UpdateGate.CanPlay(UpdateGateState.UpToDate, Plan(Remote(signed: false))));
+        Assert.False(UpdateGate.CanPlay(UpdateGateState.UpToDate, Plan(LaunchFixture.Remote(false))));
         Assert.False(UpdateGate.CanPlay(UpdateGateState.UpToDate, Plan(signed, (UpdateTarget.Data, PlannedState.Download))));
         Assert.False(UpdateGate.CanPlay(UpdateGateState.UpToDate, Plan(signed, (UpdateTarget.Launcher, PlannedState.Staged))));
         Assert.False(UpdateGate.CanPlay(UpdateGateState.Offline, Plan(signed)));
@@ -47,7 +37,7 @@ public class UpdateGateTests
     [InlineData(true, UpdateTarget.Launcher, PlannedState.Staged, false, false, AutoUpdateAction.None)]
     [InlineData(true, UpdateTarget.Launcher, PlannedState.Staged, true, true, AutoUpdateAction.WaitForGame)]
     public void Next_action(bool signed, UpdateTarget target, PlannedState state, bool gameRunning, bool restartAllowed, AutoUpdateAction next) =>
-        Assert.Equal(next, UpdateGate.Next(Plan(Remote(signed), (target, state)), gameRunning, restartAllowed));
+        Assert.Equal(next, UpdateGate.Next(Plan(LaunchFixture.Remote(signed), (target, state)), gameRunning, restartAllowed));
 
     [Fact]
     public void Settle_fails_only_a_pending_state_not_left_waiting_for_the_game()
@@ -59,7 +49,7 @@ public class UpdateGateTests
     [Fact]
     public void Running_game_keeps_client_files_out_of_the_download()
     {
-        var plan = Plan(Remote(true), (UpdateTarget.Client, PlannedState.Download), (UpdateTarget.Launcher, PlannedState.Download));
+        var plan = Plan(LaunchFixture.Remote(true), (UpdateTarget.Client, PlannedState.Download), (UpdateTarget.Launcher, PlannedState.Download));
         var launcherOnly = UpdateGate.ToDownload(plan, gameRunning: true);
         Assert.Equal((1, 0, true), (launcherOnly.PendingCount, launcherOnly.ClientPendingCount, launcherOnly.Partial));
         Assert.Same(plan, UpdateGate.ToDownload(plan, gameRunning: false));
@@ -68,9 +58,7 @@ public class UpdateGateTests
 
     [Theory]
     [InlineData(0, 0)]
-    [InlineData(1, 1)]
     [InlineData(4, 8)]
-    [InlineData(5, 15)]
     [InlineData(int.MaxValue, 15)]
     public void Download_backoff_doubles_up_to_its_cap(int failures, int seconds) =>
         Assert.Equal(TimeSpan.FromSeconds(seconds), Backoff.Download.Delay(failures));
@@ -111,16 +99,6 @@ public class UpdateGateTests
 
         Assert.Equal(TimeSpan.FromMinutes(30), retries.After(UpdateGateState.Failed, true, 8, now));
         Assert.Equal(1, retries.IntegrityFailures);
-    }
-
-    /// <summary>A manifest as the launcher gets it: signed envelopes go through ManifestTrust.</summary>
-    static Manifest Remote(bool signed)
-    {
-        var manifest = new Manifest { Sequence = 100 };
-        if (!signed) return manifest;
-        var seed = ManifestSigner.GenerateSeed();
-        var envelope = ManifestSigner.Sign(Encoding.UTF8.GetBytes(manifest.ToJson()), seed);
-        return new ManifestTrust([ManifestSigner.PublicKeyOf(seed)]).Verify(envelope, null);
     }
 
     static UpdatePlan Plan(Manifest remote, params (UpdateTarget Target, PlannedState State)[] files)

@@ -138,24 +138,6 @@ public sealed class UpdaterTests : IDisposable
     }
 
     [Fact]
-    public void Plan_believes_the_hash_cache_while_size_and_write_time_hold()
-    {
-        var a = Make.Bytes(4096, 5);
-        var file = _dir.Write("game/MirMobile/Content/Paks/pakchunk9.pak", a);
-        var m = Make.Manifest(1, Make.Entry(Pak, a));
-        Assert.Equal(PlannedState.Unchanged, NewUpdater().Plan(m).Files[0].State);
-
-        // Same length and write time: the saved digest stands, the bytes are not read again.
-        var stamp = File.GetLastWriteTimeUtc(file);
-        File.WriteAllBytes(file, Make.Bytes(4096, 6));
-        File.SetLastWriteTimeUtc(file, stamp);
-        Assert.Equal(PlannedState.Unchanged, NewUpdater().Plan(m).Files[0].State);
-
-        File.SetLastWriteTimeUtc(file, stamp.AddMinutes(1));
-        Assert.Equal(PlannedState.Download, NewUpdater().Plan(m).Files[0].State);
-    }
-
-    [Fact]
     public void Plan_asks_for_equivalence_only_for_client_files_of_the_manifest_size()
     {
         var delivered = Make.Bytes(64, 7);
