@@ -81,8 +81,8 @@ public sealed class ClientPatcher
 {
     public const string OrigSuffix = ".orig";
 
-    // The ticket segment LauncherTicket puts into the ServerInfoURL line's URL.
-    private static readonly Regex TicketInUrl = new("(?m)^\\s*ServerInfoURL\\s*=.*/l/([A-Za-z0-9_-]+)/serverinfo/serverinfo\\.json", RegexOptions.CultureInvariant);
+    // The ticket segment LauncherTicket puts into the ServerInfoURL.
+    private static readonly Regex TicketInUrl = new("/l/([A-Za-z0-9_-]+)/serverinfo/serverinfo\\.json", RegexOptions.CultureInvariant);
 
     public ClientPatchData Data { get; }
 
@@ -130,16 +130,7 @@ public sealed class ClientPatcher
 
     /// <summary>Sets the value of the ini's single ServerInfoURL line; anything else is refused.</summary>
     /// <exception cref="InvalidDataException">no single ServerInfoURL line</exception>
-    public static string SetServerInfoUrl(string iniText, string url)
-    {
-        var lines = LauncherTicket.LineRx.Matches(iniText);
-        if (lines.Count != 1)
-            throw new InvalidDataException("buildversion.ini has no single ServerInfoURL line");
-        var value = lines[0].Groups[2];
-        // Trailing blanks stay where they were; only the URL itself changes.
-        var length = value.Value.TrimEnd().Length;
-        return iniText[..value.Index] + url + iniText[(value.Index + length)..];
-    }
+    public static string SetServerInfoUrl(string iniText, string url) => LauncherTicket.ReplaceUrl(iniText, _ => url);
 
     /// <summary>
     /// Whether the client under <paramref name="root"/> is patched for <paramref name="server"/>,
@@ -241,9 +232,8 @@ public sealed class ClientPatcher
         // Latin-1 round-trips every byte, so the rest of the ini (and a BOM) stays as it was.
         var text = Encoding.Latin1.GetString(File.ReadAllBytes(KeepPristine(ini)));
         // A launcher ticket already written for this start stays in the URL.
-        var ticket = TicketInUrl.Match(text);
-        var patched = Encoding.Latin1.GetBytes(SetServerInfoUrl(text, server.ServerInfoUrl));
-        Replace(ini, ticket.Success ? LauncherTicket.Apply(patched, ticket.Groups[1].Value) : patched);
+        Replace(ini, Encoding.Latin1.GetBytes(LauncherTicket.ReplaceUrl(text, url =>
+            LauncherTicket.WithTicket(server.ServerInfoUrl, TicketInUrl.Match(url) is { Success: true } m ? m.Groups[1].Value : null))));
     }
 
     /// <summary>

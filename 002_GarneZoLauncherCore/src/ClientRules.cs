@@ -23,7 +23,7 @@ public static class ClientRules
     public static readonly Regex OwnPak = new("^MirMobile/Content/Paks/GarneZo[^/]*$",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
-    private static readonly string[] GameExes = { GameExe, GatedExe, LegacyGatedExe };
+    internal static readonly string[] GameExes = { GameExe, GatedExe, LegacyGatedExe };
 
     /// <summary>True for the game executables, whatever slash the path uses.</summary>
     public static bool IsGameExe(string rel) =>

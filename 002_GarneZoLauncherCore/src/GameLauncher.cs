@@ -18,8 +18,7 @@ public sealed class GameLauncher
 {
     // Process names of the game executables ClientRules knows: the stub or game Mir4G, the gated exe
     // and its former name.
-    private static readonly string[] GameProcessNames =
-        [.. new[] { ClientRules.GameExe, ClientRules.GatedExe, ClientRules.LegacyGatedExe }.Select(Path.GetFileNameWithoutExtension)];
+    private static readonly string[] GameProcessNames = [.. ClientRules.GameExes.Select(Path.GetFileNameWithoutExtension)];
 
     private readonly LauncherSettings _settings;
     private readonly string _gameRoot;

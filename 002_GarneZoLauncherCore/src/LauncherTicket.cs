@@ -58,9 +58,15 @@ public static class LauncherTicket
     /// that does not hold exactly one ServerInfoURL line is refused rather
     /// than patched.
     /// </summary>
-    public static byte[] Apply(byte[] ini, string? ticket)
+    public static byte[] Apply(byte[] ini, string? ticket) =>
+        Encoding.Latin1.GetBytes(ReplaceUrl(Encoding.Latin1.GetString(ini), url => WithTicket(url, ticket)));
+
+    /// <summary>
+    /// The ini text with its single ServerInfoURL value replaced by <paramref name="next"/> of it;
+    /// the rest of the text stays as it was.
+    /// </summary>
+    internal static string ReplaceUrl(string text, Func<string, string> next)
     {
-        string text = Encoding.Latin1.GetString(ini);
         MatchCollection lines = LineRx.Matches(text);
         // Zero or several matches would make the target ambiguous.
         if (lines.Count != 1)
@@ -72,9 +78,8 @@ public static class LauncherTicket
         // The captured value runs to the line end, so trailing blanks are trimmed for the URL and
         // then kept by resuming the copy after the trimmed length. The line break is never
         // captured.
-        string next = WithTicket(value.Value.TrimEnd(), ticket);
-        return Encoding.Latin1.GetBytes(
-            text[..value.Index] + next + text[(value.Index + value.Value.TrimEnd().Length)..]);
+        string url = value.Value.TrimEnd();
+        return text[..value.Index] + next(url) + text[(value.Index + url.Length)..];
     }
 
     /// <summary>
