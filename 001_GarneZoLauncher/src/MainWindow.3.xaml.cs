@@ -651,14 +651,15 @@ public partial class MainWindow : Window
         RefreshTexts();
     }
 
-    private void FillSettingsForm()
+    private void FillSettingsForm(LauncherSettings? shown = null)
     {
-        TrayCheckBox.IsChecked = _settings.MinimizeToTrayOnPlay;
-        DiscordCheckBox.IsChecked = _settings.DiscordRichPresence;
-        FillLanguageChoices(LangChoices, "lang", _settings.Language, false);
-        FillLanguageChoices(GameLangChoices, "gamelang", _settings.GameLanguage, true);
-        ResXBox.Text = _settings.ResX.ToString();
-        ResYBox.Text = _settings.ResY.ToString();
+        var s = shown ?? _settings;
+        TrayCheckBox.IsChecked = s.MinimizeToTrayOnPlay;
+        DiscordCheckBox.IsChecked = s.DiscordRichPresence;
+        FillLanguageChoices(LangChoices, "lang", s.Language, false);
+        FillLanguageChoices(GameLangChoices, "gamelang", s.GameLanguage, true);
+        ResXBox.Text = s.ResX.ToString();
+        ResYBox.Text = s.ResY.ToString();
     }
 
     private static void FillLanguageChoices(Panel panel, string group, string selected, bool withCode)

@@ -131,9 +131,8 @@ public partial class MainWindow : Window
     {
         string kept = _settings.Language;
         // Reset keeps the interface language so the form does not switch language under the user;
-        // the reset is not saved until Save.
-        _settings = new LauncherSettings { Language = kept };
-        FillSettingsForm();
+        // only the form shows the defaults, and they are not in force or saved until Save.
+        FillSettingsForm(new LauncherSettings { Language = kept });
         SettingsMessage.Text = "";
     }
 

@@ -10,7 +10,7 @@ public partial class MainWindow : Window
 {
     // ── settings and accounts ──────────────────────────────────────────────
     /// <summary>Loaded first thing in the constructor; Save and a language pick replace it once the
-    /// file is written, Reset replaces it at once and leaves the saving to Save.</summary>
+    /// file is written, and Reset only refills the form.</summary>
     private LauncherSettings _settings;
 
     /// <summary>The remembered account of client 1 and of client 2; null when none is remembered.</summary>

@@ -65,7 +65,8 @@ public sealed class AccountStore
 
 	/// <summary>
 	/// Returns null when no file exists. A file is deleted if it cannot be decrypted or parsed, or
-	/// if it lacks a non-empty account, a refresh token or a valid device id.
+	/// if it lacks a non-empty account, a refresh token or a valid device id; one that cannot be
+	/// read is kept.
 	/// </summary>
 	public SavedAccount Load()
 	{
@@ -92,7 +93,12 @@ public sealed class AccountStore
 				}
 			}
 		}
-		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException)
+		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
+		{
+			// The file could not be read this time; it stays for the next try.
+			return null;
+		}
+		catch (JsonException)
 		{
 		}
 

@@ -161,8 +161,9 @@ public static class DiscordIpc
         return true;
     }
 
-    /// <summary>Bare truncation to at most <paramref name="max"/> characters, no escaping.</summary>
-    private static string Clip(string text, int max) => text.Length <= max ? text : text[..max];
+    /// <summary>Bare truncation to at most <paramref name="max"/> characters, no escaping; a surrogate pair is never split.</summary>
+    private static string Clip(string text, int max) =>
+        text.Length <= max ? text : text[..(char.IsHighSurrogate(text[max - 1]) ? max - 1 : max)];
 
     private static string Json(Action<Utf8JsonWriter> write)
     {

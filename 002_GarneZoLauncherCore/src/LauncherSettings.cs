@@ -52,7 +52,7 @@ public sealed record LauncherSettings
                 ? JsonSerializer.Deserialize<LauncherSettings>(File.ReadAllText(path), Manifest.JsonOptions) ?? new()
                 : new();
         }
-        catch (Exception ex) when (ex is JsonException or IOException)
+        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
         {
             return new();
         }

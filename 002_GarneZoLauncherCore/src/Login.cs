@@ -94,9 +94,9 @@ public static class LauncherLoginClient
             if (!response.IsSuccessStatusCode)
                 return new LauncherLoginResult(LoginOutcome.Failed, Error: $"HTTP {(int)response.StatusCode}", Failure: LoginFailure.Server);
 
-            // Code is read only when it is a JSON string. A numeric value, a missing property or
+            // Code is read as a JSON number or a string. Any other value, a missing property or
             // an unreadable body reads as null and lands in the "reply without a code" case.
-            var code = Text(reply, "Code");
+            var code = Code(reply);
             // An empty Refresh string is treated as no token.
             var refresh = Text(reply, "Refresh") is { Length: > 0 } r ? r : null;
             // A missing or unparsable RefreshExpires gives null. A timestamp without an offset is
@@ -191,6 +191,13 @@ public static class LauncherLoginClient
         }
         catch (JsonException) { return default; }
     }
+
+    /// <summary>
+    /// The reply's Code as text, "200" for the number 200 as for the string; null like <see cref="Text"/> otherwise.
+    /// </summary>
+    internal static string? Code(JsonElement reply)
+        => reply.ValueKind == JsonValueKind.Object && reply.TryGetProperty("Code", out var v) && v.ValueKind == JsonValueKind.Number
+            ? v.GetRawText() : Text(reply, "Code");
 
     /// <summary>
     /// Numbers, booleans and JSON null read as null, the same as a missing property.

@@ -52,7 +52,8 @@ public static class NewsFeed
 		{
 			JsonValueKind.Array =>
 				doc.RootElement.EnumerateArray().Where(e => e.ValueKind == JsonValueKind.Object).Select(FromSite).ToList(),
-			_ => JsonSerializer.Deserialize<NewsDocument>(json, Manifest.JsonOptions)?.Items ?? new List<NewsItem>(),
+			// Names are matched ignoring case, so the documented "Items" binds as well as "items".
+			_ => JsonSerializer.Deserialize<NewsDocument>(json, JsonSerializerOptions.Web)?.Items ?? new List<NewsItem>(),
 		};
 
 		// Dates are compared as plain strings, so the order is chronological only when every date

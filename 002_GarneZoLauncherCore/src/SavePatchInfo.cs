@@ -95,7 +95,7 @@ public sealed class SavePatchInfo
     }
 
     /// <summary>
-    /// Whether a patch pak is on disk the way it was delivered (#59). Size and hash settle the
+    /// Whether the patch info save is on disk the way it was delivered (#59). Size and hash settle the
     /// common case; otherwise a readable record decides, and without one the size alone does.
     /// </summary>
     public static bool IsUpToDate(

@@ -83,7 +83,7 @@ public static class SessionWatch
 
             JsonElement reply = await LauncherLoginClient.ReadReplyAsync(response, cts.Token);
             // A 2xx reply whose body Code is not "200" is still treated as Unknown.
-            if (LauncherLoginClient.Text(reply, "Code") != "200")
+            if (LauncherLoginClient.Code(reply) != "200")
             {
                 return SessionState.Unknown;
             }

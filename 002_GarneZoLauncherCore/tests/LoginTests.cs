@@ -24,7 +24,7 @@ public sealed class LoginTests
     public async Task Accepted_login_starts_the_game_with_key_and_token()
     {
         using var http = SignInHandler.Client(HttpStatusCode.OK,
-            $$"""{"Code":"200","ProtocolKey":"{{Key}}","TokenID":"{{Token}}","Refresh":"r1","RefreshExpires":"2030-01-02T03:04:05"}""",
+            $$"""{"Code":200,"ProtocolKey":"{{Key}}","TokenID":"{{Token}}","Refresh":"r1","RefreshExpires":"2030-01-02T03:04:05"}""",
             out var handler);
         var credentials = LoginCredentials.WithPassword("player01", "pw", true, "dev", "PC");
 
@@ -59,7 +59,7 @@ public sealed class LoginTests
     [InlineData(HttpStatusCode.OK, """{"Code":"401","Reason":"wrong_password"}""", LoginOutcome.InvalidCredentials, LoginFailure.None)]
     [InlineData(HttpStatusCode.OK, """{"Code":"429"}""", LoginOutcome.Failed, LoginFailure.TooManyAttempts)]
     [InlineData(HttpStatusCode.OK, """{"Code":"403"}""", LoginOutcome.Failed, LoginFailure.Session)]
-    [InlineData(HttpStatusCode.OK, """{"Code":200}""", LoginOutcome.Failed, LoginFailure.Server)]
+    [InlineData(HttpStatusCode.OK, """{"Code":true}""", LoginOutcome.Failed, LoginFailure.Server)]
     [InlineData(HttpStatusCode.OK, """{"Code":"500"}""", LoginOutcome.Failed, LoginFailure.Server)]
     [InlineData(HttpStatusCode.OK, """{"Code":"200","ProtocolKey":"not base64!"}""", LoginOutcome.Failed, LoginFailure.Server)]
     [InlineData(HttpStatusCode.OK, """{"Code":"200","ProtocolKey":"MDEyMzQ1Njc4OWFiY2Rl"}""", LoginOutcome.Failed, LoginFailure.Server)]

@@ -40,7 +40,7 @@ public sealed class NewsAndArtTests : IDisposable
     [Fact]
     public async Task News_falls_back_to_cache_then_bundled_then_nothing()
     {
-        const string bundled = """{"items":[{"title":"Bundled","body":"b"}]}""";
+        const string bundled = """{"Items":[{"Title":"Bundled","Body":"b"}]}""";
         var down = new HttpClient(new SignInHandler(_ => throw new HttpRequestException("offline")));
         Assert.Equal(("Bundled", NewsSource.Bundled), Titles(await NewsFeed.LoadAsync(down, LauncherConfig.SiteUrl, _data, bundled)));
         Assert.Equal(NewsSource.None, (await NewsFeed.LoadAsync(null, null, _data, "{broken")).Source);

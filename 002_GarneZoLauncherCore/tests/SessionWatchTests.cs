@@ -15,7 +15,7 @@ public sealed class SessionWatchTests
     [Fact]
     public async Task Server_revoking_the_session_ends_the_game_and_forgets_the_account()
     {
-        var replies = new Queue<string>(["""{"Code":"200","State":"playing"}""", """{"Code":"200","State":"revoked"}"""]);
+        var replies = new Queue<string>(["""{"Code":"200","State":"playing"}""", """{"Code":200,"State":"revoked"}"""]);
         var handler = new SignInHandler(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new StringContent(replies.Dequeue()) });
         using var http = new HttpClient(handler);
 
