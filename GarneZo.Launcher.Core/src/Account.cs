@@ -45,12 +45,12 @@ public sealed class AccountStore
 
 	public string FilePath => Path.Combine(Dir, Name);
 
-	public string DevicePath => Path.Combine(Dir, "device.id");
+	public string DevicePath => Path.Combine(Dir, DeviceFileName);
 
-	public AccountStore(string dir = null, string name = "account.bin")
+	public AccountStore(string dir = null, string name = FileName)
 	{
 		Dir = dir ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarneZo");
-		if (name != "account.bin" && name != "account2.bin")
+		if (name != FileName && name != Client2FileName)
 		{
 			throw new ArgumentException("unknown account file", "name");
 		}
@@ -60,7 +60,7 @@ public sealed class AccountStore
 
 	public static AccountStore ForClient(int slot, string dir = null)
 	{
-		return new AccountStore(dir, (slot == 2) ? "account2.bin" : "account.bin");
+		return new AccountStore(dir, (slot == 2) ? Client2FileName : FileName);
 	}
 
 	/// <summary>
@@ -77,8 +77,8 @@ public sealed class AccountStore
 				return null;
 			}
 
-			byte[] array = Unprotect(File.ReadAllBytes(FilePath));
-			Stored stored = ((array == null) ? null : JsonSerializer.Deserialize<Stored>(array));
+			byte[] json = Unprotect(File.ReadAllBytes(FilePath));
+			Stored stored = ((json == null) ? null : JsonSerializer.Deserialize<Stored>(json));
 			string account;
 			if (stored != null)
 			{
@@ -114,13 +114,13 @@ public sealed class AccountStore
 	{
 		try
 		{
-			byte[] array = Protect(JsonSerializer.SerializeToUtf8Bytes(new Stored(account.Account, account.Refresh, account.DeviceId)));
-			if (array == null)
+			byte[] blob = Protect(JsonSerializer.SerializeToUtf8Bytes(new Stored(account.Account, account.Refresh, account.DeviceId)));
+			if (blob == null)
 			{
 				return false;
 			}
 
-			WriteAtomic(FilePath, array);
+			WriteAtomic(FilePath, blob);
 			return true;
 		}
 		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
@@ -146,10 +146,10 @@ public sealed class AccountStore
 		{
 			if (File.Exists(DevicePath))
 			{
-				string text = File.ReadAllText(DevicePath).Trim();
-				if (IsDeviceId(text))
+				string stored = File.ReadAllText(DevicePath).Trim();
+				if (IsDeviceId(stored))
 				{
-					return text;
+					return stored;
 				}
 			}
 		}
@@ -164,7 +164,7 @@ public sealed class AccountStore
 		{
 			WriteAtomic(DevicePath, Encoding.ASCII.GetBytes(id));
 		}
-		catch (Exception ex2) when (ex2 is IOException || ex2 is UnauthorizedAccessException)
+		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
 		{
 		}
 
@@ -202,9 +202,9 @@ public sealed class AccountStore
 	private void WriteAtomic(string path, byte[] bytes)
 	{
 		Directory.CreateDirectory(Dir);
-		string text = path + ".tmp";
-		File.WriteAllBytes(text, bytes);
-		File.Move(text, path, overwrite: true);
+		string temp = path + ".tmp";
+		File.WriteAllBytes(temp, bytes);
+		File.Move(temp, path, overwrite: true);
 	}
 
 	public static byte[] Protect(byte[] plain)
@@ -234,41 +234,41 @@ public sealed class AccountStore
 		}
 
 		// Pinned so the buffers cannot move while the native call reads them.
-		GCHandle gCHandle = GCHandle.Alloc(input, GCHandleType.Pinned);
-		GCHandle gCHandle2 = GCHandle.Alloc(entropyBytes, GCHandleType.Pinned);
-		DataBlob data = default(DataBlob);
+		GCHandle inputHandle = GCHandle.Alloc(input, GCHandleType.Pinned);
+		GCHandle entropyHandle = GCHandle.Alloc(entropyBytes, GCHandleType.Pinned);
+		DataBlob outputBlob = default(DataBlob);
 		try
 		{
-			DataBlob data2 = new DataBlob
+			DataBlob inputBlob = new DataBlob
 			{
 				Size = input.Length,
-				Data = gCHandle.AddrOfPinnedObject()
+				Data = inputHandle.AddrOfPinnedObject()
 			};
-			DataBlob data3 = new DataBlob
+			DataBlob entropyBlob = new DataBlob
 			{
 				Size = entropyBytes.Length,
-				Data = gCHandle2.AddrOfPinnedObject()
+				Data = entropyHandle.AddrOfPinnedObject()
 			};
 			// Flag 1 forbids any UI prompt. Windows allocates the output buffer, which must be
 			// released with LocalFree.
-			if (!(protect ? CryptProtectData(ref data2, "GarneZo", ref data3, 0, 0, 1, ref data) : CryptUnprotectData(ref data2, 0, ref data3, 0, 0, 1, ref data)) || data.Data == 0)
+			if (!(protect ? CryptProtectData(ref inputBlob, "GarneZo", ref entropyBlob, 0, 0, UiForbidden, ref outputBlob) : CryptUnprotectData(ref inputBlob, 0, ref entropyBlob, 0, 0, UiForbidden, ref outputBlob)) || outputBlob.Data == 0)
 			{
 				return null;
 			}
 
-			byte[] array = new byte[data.Size];
-			Marshal.Copy((IntPtr)data.Data, array, 0, data.Size);
-			return array;
+			byte[] result = new byte[outputBlob.Size];
+			Marshal.Copy(outputBlob.Data, result, 0, outputBlob.Size);
+			return result;
 		}
 		finally
 		{
-			if (data.Data != 0)
+			if (outputBlob.Data != 0)
 			{
-				LocalFree((IntPtr)data.Data);
+				LocalFree(outputBlob.Data);
 			}
 
-			gCHandle.Free();
-			gCHandle2.Free();
+			inputHandle.Free();
+			entropyHandle.Free();
 		}
 	}
 

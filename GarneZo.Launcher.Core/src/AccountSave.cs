@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -184,7 +183,7 @@ public static class AccountSave
     /// <summary>The AccountLoginInfo record carrying the token.</summary>
     internal static byte[] LoginInfo(string token) =>
         GvasWriter.Struct(
-            "AccountLoginInfo",
+            LoginInfoName,
             "AccountLoginInfo",
             GvasWriter.Str("TokenID", token),
             GvasWriter.Str("BuildName", "GlobalBetaBuild"),

@@ -32,13 +32,13 @@ public static class Bundled
 
 	public static string Text(string name)
 	{
-		byte[] array = Bytes(name);
-		if (array == null)
+		byte[] bytes = Bytes(name);
+		if (bytes == null)
 		{
 			return null;
 		}
 
-		return new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetString(StripBom(array));
+		return new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetString(StripBom(bytes));
 	}
 
 	private static byte[] StripBom(byte[] b)
@@ -56,33 +56,31 @@ public static class Bundled
 	public static string ExtractScripts(string dir)
 	{
 		Directory.CreateDirectory(dir);
-		string[] scripts = Scripts;
-		foreach (string text in scripts)
+		foreach (string name in Scripts)
 		{
-			byte[] array = Bytes(text) ?? throw new FileNotFoundException("bundled script missing from the launcher", text);
-			string path = Path.Combine(dir, text);
+			byte[] content = Bytes(name) ?? throw new FileNotFoundException("bundled script missing from the launcher", name);
+			string path = Path.Combine(dir, name);
 			// Rewrites only when the content differs. The read-only attribute is cleared first,
 			// because writing over a read-only file throws.
-			if (!File.Exists(path) || !File.ReadAllBytes(path).AsSpan().SequenceEqual(array))
+			if (!File.Exists(path) || !File.ReadAllBytes(path).AsSpan().SequenceEqual(content))
 			{
 				if (File.Exists(path))
 				{
 					File.SetAttributes(path, FileAttributes.Normal);
 				}
 
-				File.WriteAllBytes(path, array);
+				File.WriteAllBytes(path, content);
 			}
 		}
 
-		string[] retiredScripts = RetiredScripts;
 		// Scripts no longer shipped are removed so stale copies do not stay behind.
-		foreach (string path2 in retiredScripts)
+		foreach (string name in RetiredScripts)
 		{
-			string text2 = Path.Combine(dir, path2);
-			if (File.Exists(text2))
+			string path = Path.Combine(dir, name);
+			if (File.Exists(path))
 			{
-				File.SetAttributes(text2, FileAttributes.Normal);
-				File.Delete(text2);
+				File.SetAttributes(path, FileAttributes.Normal);
+				File.Delete(path);
 			}
 		}
 

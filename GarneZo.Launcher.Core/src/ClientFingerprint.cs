@@ -1,4 +1,3 @@
-using System.Linq;
 using System.IO;
 
 namespace GarneZo.Launcher.Core;

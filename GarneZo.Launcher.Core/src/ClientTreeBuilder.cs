@@ -71,12 +71,12 @@ public static class ClientTreeBuilder
             throw new InvalidOperationException("hard links need the client tree on the same volume as the reference copy");
         // Without a blocked copy of the CEF helper the reference copy must hold the helper itself: it is linked into
         // the tree under its blocked name below.
-        var gateLive = !File.Exists(PathUtil.Combine(referenceRoot, "Engine/Binaries/Win64/EpicWebHelper.exe.blocked"));
+        var gateLive = !File.Exists(PathUtil.Combine(referenceRoot, UpdaterPolicy.CefHelper));
         // gateLive is true when the reference copy has no blocked helper, so the unblocked source
         // must be there to link from.
         if (gateLive && !File.Exists(PathUtil.Combine(referenceRoot, UpdaterPolicy.CefHelperSource)))
             throw new InvalidDataException(
-                $"the reference copy has neither {"Engine/Binaries/Win64/EpicWebHelper.exe.blocked"} nor {UpdaterPolicy.CefHelperSource}: " +
+                $"the reference copy has neither {UpdaterPolicy.CefHelper} nor {UpdaterPolicy.CefHelperSource}: " +
                 "without the CEF helper every CEF page of a fresh install shows black");
 
         var result = new ClientTreeResult();
@@ -85,10 +85,10 @@ public static class ClientTreeBuilder
         var wanted = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         Directory.CreateDirectory(destRoot);
 
-        // 1. Pass-through entries: every classified reference file the build does not produce itself is hard-linked
-        //    from the reference copy (the CEF helper under its blocked name). An existing destination that already
-        //    is a link to the reference file with the same length and last-write time is kept; anything else is
-        //    replaced.
+        // Pass-through entries: every classified reference file the build does not produce itself is hard-linked
+        // from the reference copy (the CEF helper under its blocked name). An existing destination that already
+        // is a link to the reference file with the same length and last-write time is kept; anything else is
+        // replaced.
         foreach (var rel in ManifestBuilder.ListFiles(referenceRoot))
         {
             // The CEF helper source skips classification because it is always linked, under its
@@ -110,7 +110,7 @@ public static class ClientTreeBuilder
             if (patcher.FilePatch(rel) is not null)
                 continue; // written from its file patch below, never hard-linked to the reference
             var refPath = PathUtil.Combine(referenceRoot, rel);
-            var destRel = cef ? "Engine/Binaries/Win64/EpicWebHelper.exe.blocked" : rel;
+            var destRel = cef ? UpdaterPolicy.CefHelper : rel;
             var dest = PathUtil.Combine(destRoot, destRel);
             wanted.Add(dest);
 
@@ -141,19 +141,19 @@ public static class ClientTreeBuilder
             }
         }
 
-        // 2. The patched game exe, from the reference's pristine original (its `.orig` snapshot when present),
-        //    written under the installed exe name.
-        var exePath = PathUtil.Combine(referenceRoot, "MirMobile/Binaries/Win64/Mir4G.exe");
+        // The patched game exe, from the reference's pristine original (its `.orig` snapshot when present),
+        // written under the installed exe name.
+        var exePath = PathUtil.Combine(referenceRoot, ClientRules.GameExe);
         // The .orig snapshot is preferred as the pristine source, so an exe already patched in the
         // reference copy is not patched again.
-        var exe = File.ReadAllBytes(File.Exists(exePath + ".orig") ? exePath + ".orig" : exePath);
+        var exe = File.ReadAllBytes(File.Exists(exePath + ClientPatcher.OrigSuffix) ? exePath + ClientPatcher.OrigSuffix : exePath);
         var patched = patcher.BuildPatchedExe(exe, target, "en");
         var exeRel = PathUtil.Normalize(patcher.Data.InstalledExe);
         WriteIfChanged(PathUtil.Combine(destRoot, exeRel), patched, result, wanted, log, exeRel);
         if (gate)
         {
             // with a gate, the stub takes the game exe's place
-            WriteIfChanged(PathUtil.Combine(destRoot, "MirMobile/Binaries/Win64/Mir4G.exe"), gateStub!, result, wanted, log, "MirMobile/Binaries/Win64/Mir4G.exe");
+            WriteIfChanged(PathUtil.Combine(destRoot, ClientRules.GameExe), gateStub!, result, wanted, log, ClientRules.GameExe);
         }
 
         // The file patches, each applied to the reference's pristine original; a patch on a file the updater
@@ -166,7 +166,7 @@ public static class ClientTreeBuilder
             if (UpdaterPolicy.Classify("client/" + rel, out _) is null)
                 throw new InvalidDataException($"file patch {rel}: the updater never delivers that file");
             var fpRef = PathUtil.Combine(referenceRoot, rel);
-            var src = File.Exists(fpRef + ".orig") ? fpRef + ".orig" : fpRef;
+            var src = File.Exists(fpRef + ClientPatcher.OrigSuffix) ? fpRef + ClientPatcher.OrigSuffix : fpRef;
             if (!File.Exists(src))
                 throw new FileNotFoundException($"file patch {rel}: not in the reference copy", src);
             WriteIfChanged(PathUtil.Combine(destRoot, rel), ClientPatcher.BuildPatchedFile(fp, File.ReadAllBytes(src)), result, wanted, log, rel);
@@ -175,7 +175,7 @@ public static class ClientTreeBuilder
         // buildversion.ini is read from the same pristine source as the exe and carries the server info url
         var buildVersion = "MirMobile/Content/additional/buildversion.ini";
         var iniPath = PathUtil.Combine(referenceRoot, buildVersion);
-        var ini = File.ReadAllBytes(File.Exists(iniPath + ".orig") ? iniPath + ".orig" : iniPath);
+        var ini = File.ReadAllBytes(File.Exists(iniPath + ClientPatcher.OrigSuffix) ? iniPath + ClientPatcher.OrigSuffix : iniPath);
         // UTF-8 BOM is EF BB BF. It is stripped before decoding and written back only when the
         // source had one.
         var bom = ini.Length >= 3 && ini[0] == 0xEF && ini[1] == 0xBB && ini[2] == 0xBF;
@@ -186,8 +186,8 @@ public static class ClientTreeBuilder
             ClientPatcher.SetServerInfoUrl(text, target.ServerInfoUrl))).ToArray();
         WriteIfChanged(PathUtil.Combine(destRoot, buildVersion), iniBytes, result, wanted, log, buildVersion);
 
-        // 3. The patch list save: the given one or the reference copy's, cross-checked against the patch paks.
-        var saveRel = "MirMobile/SaveData/Saved/SaveGames/PatchInfos_GlobalBetaBuild.sav";
+        // The patch list save: the given one or the reference copy's, cross-checked against the patch paks.
+        var saveRel = UpdaterPolicy.PatchInfoSave;
         var savePath = PathUtil.Combine(referenceRoot, saveRel);
         // Only paks the updater delivers count, each paired with its length in the reference copy.
         var patchPaks = SavePatchInfo.PatchPaks(
@@ -244,8 +244,8 @@ public static class ClientTreeBuilder
             WriteIfChanged(PathUtil.Combine(destRoot, saveRel), save, result, wanted, log, saveRel);
         }
 
-        // 4. Prune the tree: anything this build did not produce is deleted, except our own paks, and then every
-        //    directory left empty.
+        // Prune the tree: anything this build did not produce is deleted, except our own paks, and then every
+        // directory left empty.
         foreach (var rel in ManifestBuilder.ListFiles(destRoot))
         {
             var path = PathUtil.Combine(destRoot, rel);
@@ -294,7 +294,7 @@ public static class ClientTreeBuilder
 
     /// <summary>True for the patch list save, which is written by the build instead of linked.</summary>
     private static bool IsPatchInfoSave(string rel) =>
-        PathUtil.Normalize(rel).Equals("MirMobile/SaveData/Saved/SaveGames/PatchInfos_GlobalBetaBuild.sav", StringComparison.OrdinalIgnoreCase);
+        PathUtil.Normalize(rel).Equals(UpdaterPolicy.PatchInfoSave, StringComparison.OrdinalIgnoreCase);
 
     /// <summary>True when this entry is built from memory instead of linked from the reference copy.</summary>
     private static bool IsPatched(string rel)

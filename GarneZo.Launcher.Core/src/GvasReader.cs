@@ -13,16 +13,16 @@ internal sealed class GvasReader
     /// The cursor starts at 0 and only ever moves forward. Every read checks the remaining length
     /// through Need first, so a short file throws FormatException rather than reading past the end.
     /// </summary>
-    private readonly byte[] _b;
+    private readonly byte[] _data;
 
-    public GvasReader(byte[] data) => _b = data;
+    public GvasReader(byte[] data) => _data = data;
 
     public long Pos { get; private set; }
 
     private void Need(long n)
     {
         // Pos + n is computed in long, so a huge n cannot wrap around and pass the check.
-        if (n < 0 || Pos + n > _b.Length)
+        if (n < 0 || Pos + n > _data.Length)
             throw new FormatException("truncated save");
     }
 
@@ -36,7 +36,7 @@ internal sealed class GvasReader
     {
         // Only forward moves are allowed, and landing exactly at the end is allowed. A bad size
         // can then never send the cursor back over bytes already read.
-        if (pos < Pos || pos > _b.Length)
+        if (pos < Pos || pos > _data.Length)
             throw new FormatException("bad property size");
         Pos = pos;
     }
@@ -44,7 +44,7 @@ internal sealed class GvasReader
     public byte[] Bytes(int n)
     {
         Need(n);
-        var o = _b.AsSpan((int)Pos, n).ToArray();
+        var o = _data.AsSpan((int)Pos, n).ToArray();
         Pos += n;
         return o;
     }
@@ -52,13 +52,13 @@ internal sealed class GvasReader
     public byte Byte()
     {
         Need(1);
-        return _b[Pos++];
+        return _data[Pos++];
     }
 
     public int Int32()
     {
         Need(4);
-        var v = BinaryPrimitives.ReadInt32LittleEndian(_b.AsSpan((int)Pos));
+        var v = BinaryPrimitives.ReadInt32LittleEndian(_data.AsSpan((int)Pos));
         Pos += 4;
         return v;
     }
@@ -72,18 +72,18 @@ internal sealed class GvasReader
         if (n == int.MinValue)
             throw new FormatException("bad string length");
 
-        bool w = n < 0;
+        bool utf16 = n < 0;
         // A negative length means UTF-16 with that many 2-byte units; for example, -3 gives 6
         // bytes. A positive length is a count of single bytes.
-        long len = w ? -2L * n : n;
+        long len = utf16 ? -2L * n : n;
         // unreal strings are short; this bounds a damaged length before it sizes an allocation
         if (len > 1 << 20)
             throw new FormatException("string too long");
         Need(len);
 
-        var s = w
-            ? Encoding.Unicode.GetString(_b, (int)Pos, (int)len)
-            : Encoding.Latin1.GetString(_b, (int)Pos, (int)len);
+        var s = utf16
+            ? Encoding.Unicode.GetString(_data, (int)Pos, (int)len)
+            : Encoding.Latin1.GetString(_data, (int)Pos, (int)len);
         Pos += len;
         // The stored length counts the trailing null, which is dropped here.
         return s.TrimEnd('\0');
@@ -91,8 +91,8 @@ internal sealed class GvasReader
 
     public string Header()
     {
-        var m = Bytes(4);
-        if (m is null || m.Length != 4 || m[0] != 'G' || m[1] != 'V' || m[2] != 'A' || m[3] != 'S')
+        var magic = Bytes(4);
+        if (magic is null || magic.Length != 4 || magic[0] != 'G' || magic[1] != 'V' || magic[2] != 'A' || magic[3] != 'S')
             throw new FormatException("not a GVAS save");
         // These fields are read only to step past them.
         Int32();

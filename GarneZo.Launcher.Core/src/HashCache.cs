@@ -1,7 +1,5 @@
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System;
-using System.Buffers.Text;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -60,24 +58,24 @@ public sealed class HashCache
     /// </summary>
     public static HashCache Load(string path, TimeProvider? clock = null)
     {
-        var c = new HashCache(path, clock);
+        var cache = new HashCache(path, clock);
         if (path is null || !File.Exists(path))
-            return c;
+            return cache;
 
         try
         {
-            var d = JsonSerializer.Deserialize<Dictionary<string, Entry>>(File.ReadAllText(path), Manifest.JsonOptions);
-            if (d is not null)
-                foreach (var (k, e) in d)
-                    if (e is not null && e.Sha256 is { Length: 64 })
-                        c._map[k] = e;
+            var entries = JsonSerializer.Deserialize<Dictionary<string, Entry>>(File.ReadAllText(path), Manifest.JsonOptions);
+            if (entries is not null)
+                foreach (var (file, entry) in entries)
+                    if (entry is not null && entry.Sha256 is { Length: 64 })
+                        cache._map[file] = entry;
         }
         catch (Exception x) when (x is JsonException or IOException or UnauthorizedAccessException)
         {
             // an empty cache costs re-hashing, which is the cost it set out to avoid and no more
         }
 
-        return c;
+        return cache;
     }
 
     public int Count => _map.Count;
@@ -88,16 +86,16 @@ public sealed class HashCache
     public bool TryGet(string file, out string sha256)
     {
         sha256 = "";
-        var f = new FileInfo(file);
-        if (!f.Exists || !_map.TryGetValue(f.FullName, out var e))
+        var info = new FileInfo(file);
+        if (!info.Exists || !_map.TryGetValue(info.FullName, out var entry))
             return false;
 
         // Length and last-write ticks must both match exactly. A touch that keeps the length but
         // moves the time forces a rehash.
-        if (e.Size != f.Length || e.Mtime != f.LastWriteTimeUtc.Ticks)
+        if (entry.Size != info.Length || entry.Mtime != info.LastWriteTimeUtc.Ticks)
             return false;
 
-        sha256 = e.Sha256;
+        sha256 = entry.Sha256;
         return true;
     }
 
@@ -115,9 +113,9 @@ public sealed class HashCache
             return recorded;
         }
 
-        var s = FileHasher.Sha256(file, onBytes, ct);
-        Remember(file, s);
-        return s;
+        var hash = FileHasher.Sha256(file, onBytes, ct);
+        Remember(file, hash);
+        return hash;
     }
 
     /// <summary>
@@ -126,12 +124,12 @@ public sealed class HashCache
     /// </summary>
     public void Remember(string file, string sha256)
     {
-        var f = new FileInfo(file);
-        if (!f.Exists)
+        var info = new FileInfo(file);
+        if (!info.Exists)
             return;
 
         // The digest is stored lowercase so every recorded value has one case.
-        _map[f.FullName] = new Entry(f.Length, f.LastWriteTimeUtc.Ticks, sha256.ToLowerInvariant());
+        _map[info.FullName] = new Entry(info.Length, info.LastWriteTimeUtc.Ticks, sha256.ToLowerInvariant());
         _dirty = true;
     }
 
@@ -177,12 +175,12 @@ public sealed class HashCache
                 _map.Remove(k);
 
             Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(_path))!);
-            var t = _path + ".tmp";
+            var temp = _path + ".tmp";
             // The data is written to a side file and then moved over the old one. A crash
             // mid-write leaves the previous cache whole, and a damaged one would read as empty
             // anyway.
-            File.WriteAllText(t, JsonSerializer.Serialize(_map, Manifest.JsonOptions));
-            File.Move(t, _path, overwrite: true);
+            File.WriteAllText(temp, JsonSerializer.Serialize(_map, Manifest.JsonOptions));
+            File.Move(temp, _path, overwrite: true);
             // The dirty flag is cleared only once the move succeeded, so a failed save is tried
             // again later.
             _dirty = false;

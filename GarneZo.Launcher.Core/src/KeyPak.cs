@@ -81,11 +81,11 @@ public static class ProtocolKeyPak
     /// <summary>
     /// Hands back the same arrays it was given; only their hashes are checked, nothing is copied.
     /// </summary>
-    private static (byte[] uasset, byte[] uexp) Checked((byte[] uasset, byte[] uexp) t)
+    private static (byte[] uasset, byte[] uexp) Checked((byte[] uasset, byte[] uexp) template)
     {
-        var problem = TemplateProblem(t.uasset, t.uexp);
+        var problem = TemplateProblem(template.uasset, template.uexp);
         return problem is null
-            ? (t.uasset, t.uexp)
+            ? (template.uasset, template.uexp)
             : throw new InvalidDataException(problem);
     }
 

@@ -76,7 +76,7 @@ public static class LauncherTicketClient
     /// </summary>
     internal static int JitterOf(JsonElement reply) =>
         reply.ValueKind == JsonValueKind.Object
-        && reply.TryGetProperty("loginJitterMaxSec", out JsonElement j)
+        && reply.TryGetProperty(LoginJitter.Field, out JsonElement j)
         && j.ValueKind == JsonValueKind.Number
             ? LoginJitter.Clamp(j.GetDouble())
             : 0;

@@ -219,7 +219,7 @@ public static class LauncherLoginClient
         try
         {
             using var content = new StringContent(
-                System.Text.Json.JsonSerializer.Serialize(new { Refresh = refresh }),
+                JsonSerializer.Serialize(new { Refresh = refresh }),
                 Encoding.UTF8, "application/json");
             // The forget path has no ticket segment.
             using var response = await http.PostAsync(baseUrl.TrimEnd('/') + ForgetPath, content, ct);

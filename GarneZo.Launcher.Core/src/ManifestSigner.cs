@@ -108,8 +108,8 @@ public static class ManifestSigner
             throw new InvalidOperationException("manifest.json has no sequence: rebuild it");
         CheckSequenceNotInFuture(manifest.Sequence, forceSequence);
         // The comparison is ordinal and case-sensitive, and a missing product fails it.
-        if (!string.Equals(manifest.Product, "GarneZo", StringComparison.Ordinal))
-            throw new InvalidOperationException($"manifest.json is for '{manifest.Product}', not '{"GarneZo"}'");
+        if (!string.Equals(manifest.Product, UpdaterManifestBuilder.Product, StringComparison.Ordinal))
+            throw new InvalidOperationException($"manifest.json is for '{manifest.Product}', not '{UpdaterManifestBuilder.Product}'");
         var envelopeFile = System.IO.Path.Combine(dir, SignedFileName);
         // Rolling the sequence BACK is a hard error: launchers refuse a lower sequence
         // than one they trusted. Re-signing the SAME bytes is allowed.

@@ -68,7 +68,7 @@ public sealed class ManifestTrust
             throw new ManifestSignatureException($"the signed manifest is malformed ({ex.Message})");
         }
 
-        if (algorithm != "Ed25519")
+        if (algorithm != ManifestSigner.Algorithm)
             throw new ManifestSignatureException($"unsupported signature algorithm '{algorithm}'");
         if (manifestBase64 == null || signatureBase64 == null)
             throw new ManifestSignatureException("the manifest is not signed");

@@ -92,14 +92,14 @@ public static class NewsFeed
 	private static NewsItem FromSite(JsonElement e)
 	{
 		// This stays null when there is no i18n object, so In returns the item unchanged.
-		Dictionary<string, NewsText>? l = null;
+		Dictionary<string, NewsText>? translations = null;
 		if (e.TryGetProperty("i18n", out var i18n) && i18n.ValueKind == JsonValueKind.Object)
 		{
-			l = new Dictionary<string, NewsText>(StringComparer.Ordinal);
+			translations = new Dictionary<string, NewsText>(StringComparer.Ordinal);
 			// Languages whose value is not an object are dropped. If a language name repeats, the
 			// last entry wins.
 			foreach (var lang in i18n.EnumerateObject().Where(p => p.Value.ValueKind == JsonValueKind.Object))
-				l[lang.Name] = new NewsText(Str(lang.Value, "title"), Summary(lang.Value), Str(lang.Value, "tag"));
+				translations[lang.Name] = new NewsText(Str(lang.Value, "title"), Summary(lang.Value), Str(lang.Value, "tag"));
 		}
 
 		// A missing title becomes "", which makes Parse drop the entry.
@@ -109,12 +109,12 @@ public static class NewsFeed
 			Date: Str(e, "date"),
 			Tag: Str(e, "tag"),
 			Url: Str(e, "url"),
-			I18n: l,
+			I18n: translations,
 			Id: Str(e, "id"));
 	}
 
 	/// <summary>URL du flux : l'URL du site normalisée, suivie de content/news.json.</summary>
-	public static Uri NewsUri(string siteUrl) => new(Updater.NormalizeBase(siteUrl), "content/news.json");
+	public static Uri NewsUri(string siteUrl) => new(Updater.NormalizeBase(siteUrl), LauncherConfig.NewsPath);
 
 	/// <summary>Flux du site (mis en cache), sinon cache local, sinon liste embarquée ; liste vide en dernier recours.</summary>
 	public static async Task<(List<NewsItem> Items, NewsSource Source)> LoadAsync(
@@ -178,7 +178,7 @@ public static class NewsFeed
 				// Only known languages are added to the query, and they are escaped.
 				var qs = LauncherSettings.Languages.Contains(language) ? "?lang=" + Uri.EscapeDataString(language) : "";
 				var frag = string.IsNullOrWhiteSpace(item.Id) ? "" : "#" + Uri.EscapeDataString(item.Id.Trim());
-				u = new Uri(@base, "news.html" + qs + frag);
+				u = new Uri(@base, LauncherConfig.NewsPage + qs + frag);
 			}
 			return SiteLinks.IsAllowed(u) ? u : null;
 		}

@@ -38,7 +38,7 @@ public static class RemoteArt
     /// or UriOf drops it.
     /// </summary>
     public static IReadOnlyList<string> Files { get; } = HomeKeyArt
-        .Append("keyart/loading-merchant.jpg")
+        .Append(UpdatesKeyArt)
         .Append(SettingsKeyArt)
         .Concat(Enumerable.Range(1, 8).Select(i => $"classes/emblem-{i}.png"))
         .Concat(Enumerable.Range(1, 8).Select(i => $"classes/portrait-{i}.png"))

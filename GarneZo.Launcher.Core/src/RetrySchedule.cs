@@ -53,9 +53,9 @@ public sealed class RetrySchedule
 				return null;
 			}
 
-			TimeSpan timeSpan = IntegrityBackoff.Delay(_integrityFailures);
-			_integrityNotBefore = utcNow + timeSpan;
-			return timeSpan;
+			TimeSpan delay = IntegrityBackoff.Delay(_integrityFailures);
+			_integrityNotBefore = utcNow + delay;
+			return delay;
 		}
 
 		_failures++;

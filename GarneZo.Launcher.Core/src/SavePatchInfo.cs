@@ -129,30 +129,30 @@ public sealed class SavePatchInfo
                 && f.path.EndsWith(".pak", StringComparison.OrdinalIgnoreCase))
             .Select(f => (name: f.path[("MirMobile/Patches/".Length)..], f.size));
 
-    private static SavePatchInfo Parse(byte[] d)
+    private static SavePatchInfo Parse(byte[] data)
     {
-        var r = new GvasReader(d);
-        if (r.Header() != ClassName)
+        var reader = new GvasReader(data);
+        if (reader.Header() != ClassName)
         {
             throw new FormatException("not a SavePatchInfo");
         }
         // Names are matched ignoring case, and a repeated name keeps its last entry.
         var paks = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        int? dtv = null;
+        int? dataTableVersion = null;
         var found = false;
         while (true)
         {
-            var tag = r.Tag();
+            var tag = reader.Tag();
             if (tag is null)
             {
                 break;
             }
             // The end of this property's value; the loop resumes there whatever a branch did or
             // did not consume.
-            var next = r.Pos + tag.Size;
+            var next = reader.Pos + tag.Size;
             if (tag.Name == "m_PatchFileInfos" && tag.Type == "ArrayProperty" && tag.Inner == "StructProperty")
             {
-                var count = r.Int32();
+                var count = reader.Int32();
                 // Bounded before any loop runs, so a corrupt count cannot drive millions of
                 // iterations or go negative.
                 if (count is < 0 or > 1_000_000)
@@ -164,7 +164,7 @@ public sealed class SavePatchInfo
                 if (count > 0)
                 {
                     // the element declaration comes once, ahead of the elements
-                    var elementTag = r.Tag() ?? throw new FormatException("missing array element tag");
+                    var elementTag = reader.Tag() ?? throw new FormatException("missing array element tag");
                     if (elementTag.Type != "StructProperty")
                     {
                         throw new FormatException("array elements are not structs");
@@ -175,22 +175,22 @@ public sealed class SavePatchInfo
                         string? size = null;
                         while (true)
                         {
-                            var field = r.Tag();
+                            var field = reader.Tag();
                             if (field is null)
                             {
                                 break;
                             }
-                            var end = r.Pos + field.Size;
+                            var end = reader.Pos + field.Size;
                             if (field.Type == "StrProperty" && field.Name == "Name")
                             {
-                                name = r.FString();
+                                name = reader.FString();
                             }
                             else if (field.Type == "StrProperty" && field.Name == "Size")
                             {
-                                size = r.FString();
+                                size = reader.FString();
                             }
                             // anything else is skipped by its own declared size, not parsed
-                            r.Seek(end);
+                            reader.Seek(end);
                         }
                         if (string.IsNullOrEmpty(name))
                         {
@@ -205,15 +205,15 @@ public sealed class SavePatchInfo
             }
             else if (tag.Name == "m_nDataTableVersion" && tag.Type == "IntProperty" && tag.Size == 4)
             {
-                dtv = r.Int32();
+                dataTableVersion = reader.Int32();
             }
-            r.Seek(next);
+            reader.Seek(next);
         }
         // A record without the array is rejected even when every other property read fine.
         if (!found)
         {
             throw new FormatException("no m_PatchFileInfos");
         }
-        return new SavePatchInfo(paks, dtv);
+        return new SavePatchInfo(paks, dataTableVersion);
     }
 }

@@ -24,21 +24,21 @@ public sealed class SelfUpdateGuard
 			return false;
 		}
 
-		var (firstAttempt, value) = Read();
-		return Write(sequence, ((firstAttempt == sequence) ? value : 0) + 1);
+		var (recorded, attempts) = Read();
+		return Write(sequence, ((recorded == sequence) ? attempts : 0) + 1);
 	}
 
 	public bool Allows(long sequence)
 	{
-		var (firstAttempt, value) = Read();
+		var (recorded, attempts) = Read();
 		// An unreadable or malformed record blocks self-update until Clear deletes it.
-		if (!firstAttempt.HasValue)
+		if (!recorded.HasValue)
 		{
 			return false;
 		}
 
 		// Allows at most two attempts for the same sequence.
-		return firstAttempt != sequence || value < 2;
+		return recorded != sequence || attempts < MaxAttempts;
 	}
 
 	public void Clear()
@@ -55,23 +55,23 @@ public sealed class SelfUpdateGuard
 		}
 	}
 
-	private (long? FirstAttempt, int Attempts) Read()
+	private (long? Sequence, int Attempts) Read()
 	{
 		try
 		{
 			if (!File.Exists(_path))
 			{
 				// Having no record yet counts as zero attempts.
-				return (FirstAttempt: 0L, Attempts: 0);
+				return (Sequence: 0L, Attempts: 0);
 			}
 
-			using JsonDocument jsonDocument = JsonDocument.Parse(File.ReadAllBytes(_path));
-			JsonElement rootElement = jsonDocument.RootElement;
-			return (FirstAttempt: rootElement.GetProperty("sequence").GetInt64(), Attempts: rootElement.GetProperty("attempts").GetInt32());
+			using JsonDocument doc = JsonDocument.Parse(File.ReadAllBytes(_path));
+			JsonElement root = doc.RootElement;
+			return (Sequence: root.GetProperty("sequence").GetInt64(), Attempts: root.GetProperty("attempts").GetInt32());
 		}
 		catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is JsonException || ex is KeyNotFoundException || ex is InvalidOperationException || ex is FormatException)
 		{
-			return (FirstAttempt: null, Attempts: 2);
+			return (Sequence: null, Attempts: MaxAttempts);
 		}
 	}
 

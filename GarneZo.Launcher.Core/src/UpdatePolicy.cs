@@ -17,10 +17,10 @@ public sealed record Backoff(TimeSpan First, TimeSpan Max)
 		}
 
 		int exponent = Math.Min(failures - 1, 30);
-		double num = (double)First.Ticks * Math.Pow(2.0, exponent);
-		if (!(num >= (double)Max.Ticks))
+		double ticks = First.Ticks * Math.Pow(2.0, exponent);
+		if (!(ticks >= Max.Ticks))
 		{
-			return TimeSpan.FromTicks((long)num);
+			return TimeSpan.FromTicks((long)ticks);
 		}
 
 		return Max;

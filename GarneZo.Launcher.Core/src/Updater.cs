@@ -35,7 +35,7 @@ public sealed class Updater
     public TimeSpan ManifestTimeout { get; init; } = TimeSpan.FromSeconds(10);
 
     /// <summary>Hard cap for the signed manifest (16 MiB).</summary>
-    public long MaxSignedManifestBytes { get; init; } = 16L * 1024 * 1024;
+    public long MaxSignedManifestBytes { get; init; } = ManifestSigner.MaxEnvelopeBytes;
 
     /// <summary>Attempts for the manifest fetch.</summary>
     public int ManifestAttempts { get; init; } = 3;
@@ -47,7 +47,7 @@ public sealed class Updater
     public Backoff RetryBackoff { get; init; } = Backoff.Download;
 
     /// <summary>The signed manifest's patch paks (path, size) — the file set the patch info save must describe.</summary>
-    private System.Collections.Generic.List<(string Path, long Size)> _manifestPaks = new();
+    private List<(string Path, long Size)> _manifestPaks = new();
 
     /// <summary>Interval of the mid-scan hash-cache save, so an interrupted run keeps the already-hashed
     /// files recognized.</summary>
@@ -118,11 +118,11 @@ public sealed class Updater
             try
             {
                 using var response = await _http.GetAsync(
-                    new Uri(_base, "manifest.signed.json"), HttpCompletionOption.ResponseHeadersRead, attempt.Token);
+                    new Uri(_base, ManifestSigner.SignedFileName), HttpCompletionOption.ResponseHeadersRead, attempt.Token);
                 if (response.StatusCode == HttpStatusCode.NotFound)
                     throw new ManifestSignatureException("the update site has no signed manifest");
                 response.EnsureSuccessStatusCode();
-                // Headers-only completion at 119 keeps the body unbuffered until this capped read.
+                // Headers-only completion above keeps the body unbuffered until this capped read.
                 return await ReadLimitedAsync(response.Content, MaxSignedManifestBytes, attempt.Token);
             }
             catch (OperationCanceledException e) when (!ct.IsCancellationRequested)
@@ -201,7 +201,7 @@ public sealed class Updater
     public UpdatePlan Plan(Manifest remote, IProgress<OpProgress>? progress = null, CancellationToken ct = default)
     {
         var problems = new List<Rejection>();
-        if (!string.Equals(remote.Product, "GarneZo", StringComparison.Ordinal))
+        if (!string.Equals(remote.Product, UpdaterManifestBuilder.Product, StringComparison.Ordinal))
             problems.Add(new Rejection("manifest.json", new[] { $"product is '{remote.Product}', expected 'GarneZo'" }));
 
         // One set for retired and working entries, so a path listed both ways, or twice with
@@ -323,7 +323,7 @@ public sealed class Updater
         // The patch info save returns its own verdict and never falls through to the size and hash
         // check.
         if (placement.Target == UpdateTarget.Client
-            && string.Equals(PathUtil.Normalize(placement.RelativePath), "MirMobile/SaveData/Saved/SaveGames/PatchInfos_GlobalBetaBuild.sav", StringComparison.OrdinalIgnoreCase))
+            && string.Equals(PathUtil.Normalize(placement.RelativePath), UpdaterPolicy.PatchInfoSave, StringComparison.OrdinalIgnoreCase))
             return SavePatchInfo.IsUpToDate(path, e, _manifestPaks, f => _hashes.Sha256(f, onBytes, ct));
         // The ini the launcher injected the ticket into no longer matches the manifest bytes: accept it
         // when it matches what was delivered.
@@ -345,7 +345,7 @@ public sealed class Updater
     public static int InstallRank(UpdatePlacement p)
     {
         if (p.Target != UpdateTarget.Client || !ClientRules.IsGameExe(p.RelativePath)) return 0;
-        return PathUtil.Normalize(p.RelativePath).Equals("MirMobile/Binaries/Win64/Mir4G.exe", StringComparison.OrdinalIgnoreCase) ? 2 : 1;
+        return PathUtil.Normalize(p.RelativePath).Equals(ClientRules.GameExe, StringComparison.OrdinalIgnoreCase) ? 2 : 1;
     }
 
     /// <summary>Downloads, verifies and installs every pending file. Progress counts downloaded bytes
@@ -528,7 +528,7 @@ public sealed class Updater
                       && response.Content.Headers.ContentRange?.From == existing;
         if (append)
             onBytes?.Invoke(existing);
-        // Counting starts at the prefix length, so the size cap at 481 covers the whole file and
+        // Counting starts at the prefix length, so the size cap below covers the whole file and
         // not just this response.
         long counted = append ? existing : 0;
 

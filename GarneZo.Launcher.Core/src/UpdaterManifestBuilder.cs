@@ -42,7 +42,7 @@ public static class UpdaterManifestBuilder
         "web.config",              // local IIS bits for the updater folder
         ".htaccess",                    // unused Apache fallback
         "build_manifest.ps1", HashCacheFileName, HashCacheFileName + ".tmp",
-        "manifest.json.tmp", "manifest.signed.json", "manifest.signed.json.tmp",
+        ManifestFileName + ".tmp", ManifestSigner.SignedFileName, ManifestSigner.SignedFileName + ".tmp",
     };
 
     public static UpdaterBuildResult Build(
@@ -51,10 +51,10 @@ public static class UpdaterManifestBuilder
         string version,
         IProgress<OpProgress>? progress = null,
         CancellationToken ct = default,
-        Core.HashCache? hashes = null,
+        HashCache? hashes = null,
         long sequence = 0)
     {
-        if (hashes is null) hashes = Core.HashCache.InMemory();
+        if (hashes is null) hashes = HashCache.InMemory();
         if (!Directory.Exists(sourceDir)) throw new DirectoryNotFoundException(sourceDir);
         // Checked once for the whole folder; otherwise every launcher and config file would be
         // refused one by one as coming from the client copy.
@@ -108,7 +108,7 @@ public static class UpdaterManifestBuilder
     /// </remarks>
     public static UpdaterBuildResult BuildAndWrite(
         string sourceDir, ClientFingerprint client, string version, string? outPath = null,
-        Core.HashCache? hashes = null, IProgress<OpProgress>? progress = null, long sequence = 0)
+        HashCache? hashes = null, IProgress<OpProgress>? progress = null, long sequence = 0)
     {
         UpdaterBuildResult result;
         // With no hashes given, Build uses an in-memory cache and nothing is saved here.

@@ -138,12 +138,12 @@ public static class UpdaterPolicy
 
         // Only these two exact client paths escape the never-delivered names; the same names
         // anywhere else are refused.
-        var clientCefHelper = top == "client"
+        var exemptClientFile = top == "client"
             && (rest.Equals(CefHelper, StringComparison.OrdinalIgnoreCase)
                 || rest.Equals(PatchInfoSave, StringComparison.OrdinalIgnoreCase));
 
         // never-delivered names anywhere below the top folder
-        if (!clientCefHelper && parts.Skip(1).Any(IsNeverDelivered))
+        if (!exemptClientFile && parts.Skip(1).Any(IsNeverDelivered))
         {
             reason = "never delivered (Wellbia loader, Wemade launcher, crash reporter, CEF helper, backup, save, log or local folder)"; return null;
         }
