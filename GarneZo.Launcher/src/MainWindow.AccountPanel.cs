@@ -112,7 +112,7 @@ public partial class MainWindow : Window
         // The screenshot run shows fixed client states; otherwise the running game processes decide
         // which clients are open, and the update gate's line is what keeps a closed client waiting.
         var (open, updatesReason) = _shotSlots is { } shot
-            ? (shot.open, shot.name)
+            ? (shot.open, shot.updatesReason)
             : (ClientSlots.Open(_clientPids[1..], _gameIdsSnapshot ?? GameLauncher.GameProcessIds(), _startedWithoutPid[1..]), GateMessage());
         foreach (var (slot, button, text, dot) in new[] { (1, PlayButton, Client1Text, Client1Dot), (2, Play2Button, Client2Text, Client2Dot) })
         {

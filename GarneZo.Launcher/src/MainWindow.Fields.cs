@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     private bool _launcherEdit;
 
     /// <summary>The screenshot run's fixed client buttons, in place of the live ones; null outside that run.</summary>
-    private (bool[] open, string? name)? _shotSlots;
+    private (bool[] open, string? updatesReason)? _shotSlots;
 
     // ── launch and game ────────────────────────────────────────────────────
     private bool _launching, _gameStarting, _watchingGame, _closed;

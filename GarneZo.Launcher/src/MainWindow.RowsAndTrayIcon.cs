@@ -29,7 +29,7 @@ public partial class MainWindow : Window
         public static CharacterRow Of(PanelCharacter c)
         {
             var className = Loc.ClassName(c.ClassId);
-            var line = Loc.F("panel.line", new object[] { className, Loc.Term("level"), c.Level })
+            var line = Loc.F("panel.line", className, Loc.Term("level"), c.Level)
                 + (c.Clan != null ? " · " + c.Clan : "");
             // "N0" gives digit grouping and no decimals in the user's culture, e.g. 1234567
             // becomes "1,234,567" in en-US.
@@ -40,7 +40,7 @@ public partial class MainWindow : Window
                 ? null
                 : RegionName(c.Region) + (c.Realm.Length > 0 ? " · " + c.Realm : "");
             var lastLogin = c.LastLogin is { } login
-                ? Loc.F("panel.lastlogin", new object[] { login.ToLocalTime().ToString("g", CultureInfo.CurrentCulture) })
+                ? Loc.F("panel.lastlogin", login.ToLocalTime().ToString("g", CultureInfo.CurrentCulture))
                 : null;
             // Empty parts are dropped so no stray separators appear. With no region and no login,
             // the join gives "", which the constructor turns into a null Detail.
@@ -100,10 +100,10 @@ public sealed class NotConverter : System.Windows.Data.IValueConverter
     /// Non-bool and null inputs count as false, so they convert to true. ConvertBack uses the same
     /// inversion, which lets two-way bindings round-trip.
     /// </summary>
-    public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) =>
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
         !(value is bool flag && flag);
 
-    public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) =>
+    public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture) =>
         !(value is bool flag && flag);
 }
 
@@ -212,7 +212,7 @@ public sealed class TrayIcon : IDisposable
         // Hidden before disposal so the notification area drops the icon at once; otherwise it can
         // linger there until the pointer passes over it.
         _icon.Visible = false;
-        (_icon.ContextMenuStrip as System.Windows.Forms.Control)?.Dispose();
+        _icon.ContextMenuStrip?.Dispose();
         _icon.Dispose();
         // Disposed after the NotifyIcon that was showing it. Stays null when loading failed,
         // because the system application icon is shared and is not ours to dispose.

@@ -4,10 +4,10 @@ namespace GarneZo.Launcher;
 
 public partial class MainWindow
 {
-    private async System.Threading.Tasks.Task TakeScreenshotsAsync(string dir)
+    private async Task TakeScreenshotsAsync(string dir)
     {
-        System.IO.Directory.CreateDirectory(dir);
-        var jobs = new System.Collections.Generic.List<(System.Windows.Controls.RadioButton Nav, string Name, string Lang)>();
+        Directory.CreateDirectory(dir);
+        var jobs = new List<(System.Windows.Controls.RadioButton Nav, string Name, string Lang)>();
         foreach (var lang in new[] { "en", "es", "ko" })
         {
             jobs.Add((NavHome, "launcher_home_" + lang, lang));
@@ -16,7 +16,7 @@ public partial class MainWindow
         }
         // The language in force before the run is kept so it can be put back after all the
         // language switches below.
-        var saved = _settings.Language;
+        var savedLanguage = _settings.Language;
         foreach (var (nav, name, lang) in jobs)
         {
             // The language is applied before the settings form is refilled and the page is shown,
@@ -28,8 +28,8 @@ public partial class MainWindow
                 PlayIntro();
             // The 1.9 s wait gives the page and the home intro time to settle before capture. The
             // sign-in states below use shorter waits.
-            await System.Threading.Tasks.Task.Delay(1900);
-            SaveShot(System.IO.Path.Combine(dir, name + ".png"));
+            await Task.Delay(1900);
+            SaveShot(Path.Combine(dir, name + ".png"));
         }
         // Hide the saved accounts so the sign-in form shows; they are restored at the end.
         var remembered = _saved;
@@ -47,39 +47,38 @@ public partial class MainWindow
         // Each state of the sign-in card is checked for fit: the filled form and the
         // refusals in each language, then a long maintenance notice in the languages
         // with the longest text.
-        var fit = new System.Collections.Generic.List<string>();
+        var fit = new List<string>();
         foreach (var lang in new[] { "en", "es", "ko" })
         {
-            var name = lang;
-            ApplyLanguage(name);
+            ApplyLanguage(lang);
             ShowPage(NavHome);
             ClearLoginError();
             LauncherEdit(() => { AccountBox.Text = "player01"; PasswordBox.Password = "hunter22"; });
-            await System.Threading.Tasks.Task.Delay(700);
-            SaveShot(System.IO.Path.Combine(dir, "launcher_login_fields_" + name + ".png"));
-            fit.Add(CardFit("fields_" + name));
+            await Task.Delay(700);
+            SaveShot(Path.Combine(dir, "launcher_login_fields_" + lang + ".png"));
+            fit.Add(CardFit("fields_" + lang));
 
             // Korean gets only the first refusal (invalid credentials); the other languages get
             // all three, so their screenshots and fit lines appear only for en and es.
-            foreach (var (what, result) in name == "ko" ? refusals.Take(1) : refusals)
+            foreach (var (what, result) in lang == "ko" ? refusals.Take(1) : refusals)
             {
                 var step = Core.LoginPlay.Decide(result, protocolKeyRequired: true);
                 // A step that asks to reprompt clears the password first, so the screenshot shows
                 // the card as it would look after that refusal.
                 LauncherEdit(() => { if (step.Reprompt) PasswordBox.Clear(); });
                 ShowLoginError(Core.LoginFeedback.KeyFor(step));
-                await System.Threading.Tasks.Task.Delay(500);
-                SaveShot(System.IO.Path.Combine(dir, $"launcher_login_error_{what}_{name}.png"));
-                fit.Add(CardFit("error_" + what + "_" + name));
+                await Task.Delay(500);
+                SaveShot(Path.Combine(dir, $"launcher_login_error_{what}_{lang}.png"));
+                fit.Add(CardFit("error_" + what + "_" + lang));
             }
         }
         // The save error, shown without a notice list.
         ApplyLanguage("es");
         ShowLoginError("play.err.login.save");
-        await System.Threading.Tasks.Task.Delay(500);
-        SaveShot(System.IO.Path.Combine(dir, "launcher_login_error_save_es.png"));
+        await Task.Delay(500);
+        SaveShot(Path.Combine(dir, "launcher_login_error_save_es.png"));
         fit.Add(CardFit("error_save_es"));
-        System.Collections.Generic.Dictionary<string, string> notices = new()
+        Dictionary<string, string> notices = new()
         {
             ["th"] = "การบำรุงรักษาเซิร์ฟเวอร์ตามกำหนด: เรากำลังติดตั้งอัปเดตซีซัน 2 พร้อมดันเจียนใหม่ ปรับสมดุลทั้งแปดอาชีพ และแก้ไขตลาดซื้อขาย เซิร์ฟเวอร์จะเปิดอีกครั้งประมาณ 18:00 น. (CET) ขอบคุณที่รอคอย และขออภัยในความไม่สะดวก",
             ["ja"] = "定期メンテナンス中です。シーズン2のアップデートを適用しています。新しいダンジョン、8つの職業すべてのバランス調整、取引所の修正が含まれます。再開は18:00(CET)頃の予定です。ご不便をおかけしますが、しばらくお待ちください。",
@@ -87,17 +86,16 @@ public partial class MainWindow
         };
         foreach (var lang in new[] { "th", "ja", "es" })
         {
-            var name = lang;
-            ApplyLanguage(name);
+            ApplyLanguage(lang);
             ShowPage(NavHome);
             ShowLoginError("play.err.login.maintenance", notices);
-            await System.Threading.Tasks.Task.Delay(500);
-            SaveShot(System.IO.Path.Combine(dir, "launcher_login_error_worst_" + name + ".png"));
+            await Task.Delay(500);
+            SaveShot(Path.Combine(dir, "launcher_login_error_worst_" + lang + ".png"));
             // The worst-case lines also record the retry button's visibility and the play message,
             // so a long notice can be checked for how it changes the card and not only for fit.
-            fit.Add(CardFit("error_worst_" + name) + $" retry={RetryButton.Visibility} play_line=\"{PlayMessage.Text}\"");
+            fit.Add(CardFit("error_worst_" + lang) + $" retry={RetryButton.Visibility} play_line=\"{PlayMessage.Text}\"");
         }
-        System.IO.File.WriteAllLines(System.IO.Path.Combine(dir, "card_fit.txt"), fit);
+        File.WriteAllLines(Path.Combine(dir, "card_fit.txt"), fit);
         await TakePanelScreenshotsAsync(dir);
 
         ClearLoginError();
@@ -106,7 +104,7 @@ public partial class MainWindow
         RefreshAccountUi();
         // Restoring the language comes after the saved accounts and the account UI, so the window
         // goes back to the state it had before the screenshots. The window then closes.
-        ApplyLanguage(saved);
+        ApplyLanguage(savedLanguage);
         Close();
     }
 
@@ -138,37 +136,37 @@ public partial class MainWindow
         var dpi = System.Windows.Media.VisualTreeHelper.GetDpi(this);
         // The bitmap is sized in device pixels: DIP size times the DPI scale. At 150% scaling, a
         // 1000 DIP wide root gives 1500 px.
-        var w = (int)System.Math.Round(Root.ActualWidth * dpi.DpiScaleX);
-        var h = (int)System.Math.Round(Root.ActualHeight * dpi.DpiScaleY);
+        var w = (int)Math.Round(Root.ActualWidth * dpi.DpiScaleX);
+        var h = (int)Math.Round(Root.ActualHeight * dpi.DpiScaleY);
         var bmp = new System.Windows.Media.Imaging.RenderTargetBitmap(w, h, dpi.PixelsPerInchX, dpi.PixelsPerInchY, System.Windows.Media.PixelFormats.Pbgra32);
         bmp.Render(Root);
         var enc = new System.Windows.Media.Imaging.PngBitmapEncoder();
         enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(bmp));
         // An existing file at this path is overwritten.
-        using var fs = System.IO.File.Create(path);
+        using var fs = File.Create(path);
         enc.Save(fs);
     }
 
-    private static readonly string LauncherDir = System.AppContext.BaseDirectory;
-    private static readonly string DataDir = System.IO.Path.Combine(LauncherDir, "data");
-    private static readonly string SettingsPath = System.IO.Path.Combine(DataDir, "settings.json");
-    private static readonly string LogsDir = System.IO.Path.Combine(DataDir, "logs");
-    private static readonly string ScriptsDir = System.IO.Path.Combine(DataDir, "scripts");
-    private static readonly System.Collections.Generic.Dictionary<int, string> InjectedSaves = new();
-    private static readonly Core.LauncherLog Log = new(System.IO.Path.Combine(LogsDir, "launcher.log"));
+    private static readonly string LauncherDir = AppContext.BaseDirectory;
+    private static readonly string DataDir = Path.Combine(LauncherDir, "data");
+    private static readonly string SettingsPath = Path.Combine(DataDir, "settings.json");
+    private static readonly string LogsDir = Path.Combine(DataDir, "logs");
+    private static readonly string ScriptsDir = Path.Combine(DataDir, "scripts");
+    private static readonly Dictionary<int, string> InjectedSaves = new();
+    private static readonly Core.LauncherLog Log = new(Path.Combine(LogsDir, "launcher.log"));
     /// <summary>
     /// One shared client with a 30 s timeout serves all launcher requests.
     /// </summary>
-    private static readonly System.Net.Http.HttpClient Http = new() { Timeout = System.TimeSpan.FromSeconds(30) };
-    private static readonly System.TimeSpan StatusInterval = System.TimeSpan.FromSeconds(30);
-    private static readonly System.TimeSpan RegionListInterval = System.TimeSpan.FromMinutes(5);
-    private static readonly System.TimeSpan ReelInterval = System.TimeSpan.FromSeconds(12);
-    private static readonly System.TimeSpan GamePollInterval = System.TimeSpan.FromSeconds(2);
-    private static readonly System.TimeSpan GameAppearTimeout = System.TimeSpan.FromMinutes(3);
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(30) };
+    private static readonly TimeSpan StatusInterval = TimeSpan.FromSeconds(30);
+    private static readonly TimeSpan RegionListInterval = TimeSpan.FromMinutes(5);
+    private static readonly TimeSpan ReelInterval = TimeSpan.FromSeconds(12);
+    private static readonly TimeSpan GamePollInterval = TimeSpan.FromSeconds(2);
+    private static readonly TimeSpan GameAppearTimeout = TimeSpan.FromMinutes(3);
     /// <summary>
     /// Keyed by art path, each value is a fraction between 0 and 1 for that image.
     /// </summary>
-    private static readonly System.Collections.Generic.Dictionary<string, double> ArtFocus = new()
+    private static readonly Dictionary<string, double> ArtFocus = new()
     {
         ["keyart/loading-008.jpg"] = 0.58, ["keyart/loading-karma.jpg"] = 0.40,
         ["keyart/loading-002.jpg"] = 0.65, ["keyart/loading-000.jpg"] = 0.60,

@@ -1,20 +1,15 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
-using System.Windows.Automation.Peers;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
-using System.Windows.Threading;
 using GarneZo.Launcher.Core;
 
 namespace GarneZo.Launcher;
@@ -129,10 +124,9 @@ public partial class MainWindow : Window
 
     private void OnResetSettings(object sender, RoutedEventArgs e)
     {
-        string kept = _settings.Language;
         // Reset keeps the interface language so the form does not switch language under the user;
         // only the form shows the defaults, and they are not in force or saved until Save.
-        FillSettingsForm(new LauncherSettings { Language = kept });
+        FillSettingsForm(new LauncherSettings { Language = _settings.Language });
         SettingsMessage.Text = "";
     }
 
@@ -298,8 +292,8 @@ public partial class MainWindow : Window
 
     // Each page shows its own backdrop; the home page shows the reel's current plate.
     private string CurrentArt =>
-        UpdatesPage.Visibility == Visibility.Visible ? "keyart/loading-merchant.jpg"
-        : SettingsPage.Visibility == Visibility.Visible ? "keyart/heaventraning-bg-03.jpg"
+        UpdatesPage.Visibility == Visibility.Visible ? RemoteArt.UpdatesKeyArt
+        : SettingsPage.Visibility == Visibility.Visible ? RemoteArt.SettingsKeyArt
         : HomeArt;
 
     // The width to decode at: the window's pixel width with 20% headroom,
@@ -364,12 +358,12 @@ public partial class MainWindow : Window
         if (!animate) return;
         // Crossfade: the previous backdrop fades out while the new one fades in.
         var fade = TimeSpan.FromMilliseconds(1600);
-        var done = new DoubleAnimation(1, 0, fade) { EasingFunction = new SineEase() };
+        var fadeOut = new DoubleAnimation(1, 0, fade) { EasingFunction = new SineEase() };
         // Each crossfade takes a new token; only the latest fade may clear the previous layer, so
         // an older fade finishing late cannot blank the image a newer fade is still showing.
         int token = ++_fade;
-        done.Completed += (_, _) => { if (token == _fade) BgPrev.Source = null; };
-        BgPrev.BeginAnimation(OpacityProperty, done);
+        fadeOut.Completed += (_, _) => { if (token == _fade) BgPrev.Source = null; };
+        BgPrev.BeginAnimation(OpacityProperty, fadeOut);
         BgImage.BeginAnimation(OpacityProperty,
             new DoubleAnimation(0, 1, fade) { EasingFunction = new SineEase() });
     }

@@ -1,5 +1,4 @@
 using GarneZo.Launcher.Core;
-using Microsoft.Win32;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -112,7 +111,7 @@ public partial class MainWindow : Window
         {
             Log.Write("tray", ex);
         }
-        // The field is cleared even if Dispose threw, so a later ToTray builds a fresh icon
+        // The field is cleared even if Dispose threw, so a later HideToTray builds a fresh icon
         // instead of reusing a broken one.
         _tray = null;
     }

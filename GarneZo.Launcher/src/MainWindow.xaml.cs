@@ -2,17 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http;
-using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Automation.Peers;
-using System.Windows.Controls;
-using System.Windows.Input;
-using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using GarneZo.Launcher.Core;
 
@@ -551,7 +545,7 @@ public partial class MainWindow : Window
             PlayMessage.Text = "";
             // Without a status line there is nothing to retry, so the button is hidden for the
             // shot.
-            if (_shotSlots?.name is null) RetryButton.Visibility = Visibility.Collapsed;
+            if (_shotSlots?.updatesReason is null) RetryButton.Visibility = Visibility.Collapsed;
             await Task.Delay(700);
             SaveShot(Path.Combine(dir, $"panel_connected_{lang}.png"));
         }
@@ -559,8 +553,8 @@ public partial class MainWindow : Window
         ApplyLanguage("es");
         _shotSlots = (new[] { false, false }, Loc.F("play.update.auto", FormatBytes(48_300_000)));
         RefreshTexts();
-        PlayMessage.Text = _shotSlots.Value.name;
-        if (_shotSlots?.name is null) RetryButton.Visibility = Visibility.Collapsed;
+        PlayMessage.Text = _shotSlots.Value.updatesReason;
+        if (_shotSlots?.updatesReason is null) RetryButton.Visibility = Visibility.Collapsed;
         await Task.Delay(600);
         SaveShot(Path.Combine(dir, "panel_updating_es.png"));
         // Client 2: the form for a second account.
@@ -568,12 +562,12 @@ public partial class MainWindow : Window
         OpenForm(2, launchAfter: true);
         LauncherEdit(() => AccountBox.Text = "EternalB");
         PlayMessage.Text = "";
-        if (_shotSlots?.name is null) RetryButton.Visibility = Visibility.Collapsed;
+        if (_shotSlots?.updatesReason is null) RetryButton.Visibility = Visibility.Collapsed;
         await Task.Delay(600);
         SaveShot(Path.Combine(dir, "panel_client2_form_es.png"));
         LauncherEdit(() => AccountBox.Text = "eternala");   // the other account's refusal
         ShowLoginError("panel.client2.same");
-        if (_shotSlots?.name is null) RetryButton.Visibility = Visibility.Collapsed;
+        if (_shotSlots?.updatesReason is null) RetryButton.Visibility = Visibility.Collapsed;
         await Task.Delay(600);
         SaveShot(Path.Combine(dir, "panel_client2_same_es.png"));
         ClearLoginError();
@@ -582,22 +576,22 @@ public partial class MainWindow : Window
         _shotSlots = (new[] { true, true }, null);   // both clients running: two green dots
         RefreshTexts();
         PlayMessage.Text = Loc.T("play.started");
-        if (_shotSlots?.name is null) RetryButton.Visibility = Visibility.Collapsed;
+        if (_shotSlots?.updatesReason is null) RetryButton.Visibility = Visibility.Collapsed;
         await Task.Delay(600);
         SaveShot(Path.Combine(dir, "panel_two_clients_es.png"));
         _shotSlots = (new[] { true, false }, null);   // client 2 closed
         RefreshTexts();
         PlayMessage.Text = "";
-        if (_shotSlots?.name is null) RetryButton.Visibility = Visibility.Collapsed;
+        if (_shotSlots?.updatesReason is null) RetryButton.Visibility = Visibility.Collapsed;
         await Task.Delay(600);
         SaveShot(Path.Combine(dir, "panel_client1_open_es.png"));   // client 1's own button, client 2's closed
         _shotSlots = null;
-        for (var s = 1; s <= 2; s++) DropSession(s);
+        for (var s = 1; s <= ClientSlots.Count; s++) DropSession(s);
         _characters = null;
         LauncherEdit(() => { AccountBox.Text = ""; PasswordBox.Clear(); });
         RefreshTexts();
         PlayMessage.Text = "";
-        if (_shotSlots?.name is null) RetryButton.Visibility = Visibility.Collapsed;
+        if (_shotSlots?.updatesReason is null) RetryButton.Visibility = Visibility.Collapsed;
         await Task.Delay(600);
         SaveShot(Path.Combine(dir, "panel_form_es.png"));
         _saved = remembered; _saved2 = remembered2;
