@@ -5,8 +5,7 @@ using System.Net.Sockets;
 namespace GarneZo.Launcher.Core;
 
 /// <summary>
-/// Finds outbound "GarneZo" block rules that reject the configured server
-/// (issue #31).
+/// Finds outbound "GarneZo" block rules that reject the configured server.
 /// </summary>
 public static class FirewallRuleCheck
 {
@@ -27,7 +26,7 @@ public static class FirewallRuleCheck
             // The launcher's own crash reporter never posts to the server —
             // it only uploads diagnostics to Epic — so raising the rule
             // against it would suggest deleting a rule its program is meant
-            // to have (#31).
+            // to have.
             && !IsCrashReporter(rule.Program)
             && server.Any(address => Covers(rule.RemoteAddresses, address))).ToList();
 

@@ -64,7 +64,7 @@ public static class ProtocolKeyPak
     /// <summary>
     /// The reason the pak cannot be written, if there is one. Missing bytes count as broken:
     /// the launcher ships this template, so a missing one is a damaged install, not normal
-    /// state, and the caller must be able to report it (#19).
+    /// state, and the caller must be able to report it.
     /// </summary>
     public static string? TemplateProblem(byte[]? uasset, byte[]? uexp)
     {
@@ -280,7 +280,7 @@ public static class ProtocolKeyPak
 
     /// <summary>
     /// Writes the pak, reporting a missing or damaged template apart from other failures
-    /// instead of throwing (#19).
+    /// instead of throwing.
     /// </summary>
     public static KeyPakWrite TryWrite(
         string clientRoot, byte[] key, Func<(byte[] uasset, byte[] uexp)>? template = null)
@@ -342,6 +342,6 @@ public static class ProtocolKeyPak
 /// <summary>
 /// What happened to the protocol pak after pointing at a server. <see cref="TemplateBroken"/>
 /// is its own flag rather than a substring of <see cref="Error"/>, so "did not write" is
-/// never confused with "the bundled template is damaged" (#19).
+/// never confused with "the bundled template is damaged".
 /// </summary>
 public sealed record KeyPakWrite(bool Written, bool TemplateBroken, string Error);

@@ -8,9 +8,9 @@ using Org.BouncyCastle.Math.EC.Rfc8032;
 namespace GarneZo.Launcher.Core;
 
 /// <summary>
-/// Décapsule le manifeste signé, refuse ce qui est illisible, du mauvais format, non signé, ou
-/// signé par une autre clé que celles auxquelles ce programme fait confiance, puis refuse tout retour à une
-/// version plus ancienne (rollback) attesté par <see cref="RollbackGuard"/>.
+/// Unwraps the signed manifest, refuses what is unreadable, in the wrong format, unsigned, or
+/// signed by a key other than those this program trusts, then refuses any return to an
+/// older version (rollback), as recorded by <see cref="RollbackGuard"/>.
 /// </summary>
 public sealed class ManifestTrust
 {
@@ -40,10 +40,10 @@ public sealed class ManifestTrust
     }
 
     /// <summary>
-    /// Vérifie l'enveloppe signée et rend le manifeste qu'elle contient, marqué signé.
-    /// Si <paramref name="guard"/> est fourni, une séquence plus ancienne que celle déjà acceptée est refusée.
+    /// Verifies the signed envelope and returns the manifest it holds, marked signed.
+    /// If <paramref name="guard"/> is given, a sequence older than the one already accepted is refused.
     /// </summary>
-    /// <exception cref="ManifestSignatureException">Enveloppe refusée.</exception>
+    /// <exception cref="ManifestSignatureException">Envelope refused.</exception>
     public Manifest Verify(byte[] envelope, RollbackGuard? guard)
     {
         if (envelope.Length > MaxEnvelopeBytes)
@@ -128,12 +128,12 @@ public sealed class ManifestTrust
         return result;
     }
 
-    /// <summary>Clés publiques Ed25519 (base64) auxquelles ce programme fait confiance.</summary>
+    /// <summary>Ed25519 public keys (base64) that this program trusts.</summary>
     public static readonly IReadOnlyList<string> PinnedPublicKeys =
     [
         "skpFF0u8OLNIbrNJjmQWGVhwr5k4gxm5uZZK/eI7IcU=",
     ];
 
-    /// <summary>Vérificateur construit sur <see cref="PinnedPublicKeys"/>.</summary>
+    /// <summary>A verifier built on <see cref="PinnedPublicKeys"/>.</summary>
     public static ManifestTrust Pinned { get; } = new(PinnedPublicKeys.Select(Convert.FromBase64String));
 }

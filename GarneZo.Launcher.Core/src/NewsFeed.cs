@@ -3,10 +3,10 @@ using System.Text.Json;
 
 namespace GarneZo.Launcher.Core;
 
-/// <summary>Texte traduit d'une actualité.</summary>
+/// <summary>A news item's translated text.</summary>
 public sealed record NewsText(string? Title = null, string? Body = null, string? Tag = null);
 
-/// <summary>Une actualité ; <see cref="I18n"/> porte les traductions par langue.</summary>
+/// <summary>A news item; <see cref="I18n"/> carries the translations by language.</summary>
 public sealed record NewsItem(
 	string Title,
 	string Body,
@@ -16,33 +16,33 @@ public sealed record NewsItem(
 	Dictionary<string, NewsText>? I18n = null,
 	string? Id = null)
 {
-	/// <summary>L'actualité dans la langue donnée, repli champ par champ sur l'original.</summary>
+	/// <summary>The item in the given language, falling back to the original field by field.</summary>
 	public NewsItem In(string language) =>
 		I18n == null || !I18n.TryGetValue(language, out var text)
 			? this
 			: this with { Title = text.Title ?? Title, Body = text.Body ?? Body, Tag = text.Tag ?? Tag };
 }
 
-/// <summary>Forme <c>{"Items":[...]}</c> de la liste embarquée.</summary>
+/// <summary>The <c>{"Items":[...]}</c> shape of the bundled list.</summary>
 public sealed class NewsDocument
 {
 	public List<NewsItem> Items { get; set; } = new List<NewsItem>();
 }
 
 /// <summary>
-/// News lues depuis content/news.json ;
-/// repli sur le cache local puis sur la liste embarquée sans réseau.
+/// News read from content/news.json;
+/// falls back to the local cache, then to the bundled list, without a network.
 /// </summary>
 public static class NewsFeed
 {
-	/// <summary>Fichier sous DataDir, chemin compris.</summary>
+	/// <summary>File under DataDir, path included.</summary>
 	public const string CachePath = "news/news.json";
 
 	/// <summary>
-	/// Lit un export. Deux formes acceptées : tableau d'actualités (le flux du site) ou
-	/// <c>{"Items":[...]}</c> (liste embarquée). Entrées sans titre écartées ; tri par date décroissante.
+	/// Reads an export. Two shapes are accepted: an array of news items (the site feed) or
+	/// <c>{"Items":[...]}</c> (the bundled list). Entries without a title are dropped; sorted by date, newest first.
 	/// </summary>
-	/// <exception cref="JsonException">JSON inexploitable.</exception>
+	/// <exception cref="JsonException">Unusable JSON.</exception>
 	public static List<NewsItem> Parse(string json)
 	{
 		using var doc = JsonDocument.Parse(json);
@@ -72,8 +72,8 @@ public static class NewsFeed
 		e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
 	/// <summary>
-	/// Résumé du flux : <c>summary</c> si l'export en fournit un, sinon
-	/// premier paragraphe du corps.
+	/// The feed's summary: <c>summary</c> if the export provides one, otherwise
+	/// the first paragraph of the body.
 	/// </summary>
 	private static string? Summary(JsonElement e)
 	{
@@ -88,7 +88,7 @@ public static class NewsFeed
 			: null;
 	}
 
-	/// <summary>Une actualité du flux du site telle que lue depuis une entrée JSON.</summary>
+	/// <summary>A news item of the site feed, as read from a JSON entry.</summary>
 	private static NewsItem FromSite(JsonElement e)
 	{
 		// This stays null when there is no i18n object, so In returns the item unchanged.
@@ -113,10 +113,10 @@ public static class NewsFeed
 			Id: Str(e, "id"));
 	}
 
-	/// <summary>URL du flux : l'URL du site normalisée, suivie de content/news.json.</summary>
+	/// <summary>The feed URL: the normalized site URL, followed by content/news.json.</summary>
 	public static Uri NewsUri(string siteUrl) => new(Updater.NormalizeBase(siteUrl), LauncherConfig.NewsPath);
 
-	/// <summary>Flux du site (mis en cache), sinon cache local, sinon liste embarquée ; liste vide en dernier recours.</summary>
+	/// <summary>The site feed (then cached), else the local cache, else the bundled list; an empty list as a last resort.</summary>
 	public static async Task<(List<NewsItem> Items, NewsSource Source)> LoadAsync(
 		HttpClient? http, string? siteUrl, string dataDir, string? bundledJson, CancellationToken ct = default)
 	{
@@ -158,8 +158,8 @@ public static class NewsFeed
 	}
 
 	/// <summary>
-	/// Page où l'actualité s'ouvre : <c>url</c> brute, ou news.html#id (+ ?lang).
-	/// Null si l'URL retombe hors <see cref="SiteLinks.IsAllowed"/>.
+	/// The page the item opens: the raw <c>url</c>, or news.html#id (+ ?lang).
+	/// Null if the URL falls outside <see cref="SiteLinks.IsAllowed"/>.
 	/// </summary>
 	public static Uri? ArticleUri(NewsItem item, string language, string siteUrl)
 	{

@@ -30,7 +30,7 @@ public static class RemoteArt
     /// <summary>a fetched copy younger than this is kept rather than fetched again</summary>
     public static readonly TimeSpan MaxAge = TimeSpan.FromDays(14);
 
-    /// <summary>the home backdrops, shown in sequence (#67)</summary>
+    /// <summary>the home backdrops, shown in sequence</summary>
     public static readonly string[] HomeKeyArt = ["keyart/loading-008.jpg", "keyart/loading-karma.jpg", "keyart/loading-002.jpg", "keyart/loading-000.jpg", "keyart/loading-blackdragon-dungeon.jpg"];
 
     /// <summary>

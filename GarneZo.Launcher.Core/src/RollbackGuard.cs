@@ -3,8 +3,8 @@ using System.Text.Json;
 namespace GarneZo.Launcher.Core;
 
 /// <summary>
-/// Garde la plus haute séquence de manifeste jamais acceptée dans les données du launcher.
-/// Fichier absent = aucune séquence ; fichier illisible ou endommagé = mises à jour refusées.
+/// Keeps the highest manifest sequence ever accepted, in the launcher's data.
+/// No file = no sequence; an unreadable or damaged file = updates refused.
 /// </summary>
 public sealed class RollbackGuard
 {
@@ -61,7 +61,7 @@ public sealed class RollbackGuard
 	}
 }
 
-/// <summary>Écrit dans un fichier temporaire puis remplace la cible.</summary>
+/// <summary>Writes to a temporary file, then replaces the target.</summary>
 internal static class AtomicFile
 {
     public static void Write(string path, byte[] bytes)
@@ -79,8 +79,8 @@ internal static class AtomicFile
 }
 
 /// <summary>
-/// Liens autorisés : https sur le port par défaut, sans identifiants, vers le domaine du site
-/// ou l'un de ses sous-domaines.
+/// Allowed links: https on the default port, without credentials, to the site's domain
+/// or one of its subdomains.
 /// </summary>
 public static class SiteLinks
 {

@@ -4,7 +4,7 @@ namespace GarneZo.Launcher.Core;
 
 /// <summary>
 /// profile.gvas is the host's record of which pak files are fully on disk: MadCore checks
-/// <c>m_PatchFileInfos</c> before downloading (#59). The bytes can look complete on disk
+/// <c>m_PatchFileInfos</c> before downloading. The bytes can look complete on disk
 /// while the record disagrees, so a missing entry is reason to ask the host for the pak
 /// again rather than to keep what is there.
 ///
@@ -71,7 +71,7 @@ public sealed class SavePatchInfo
 
     /// <summary>
     /// The paks among those names the record does not account for at this size. A size
-    /// mismatch counts as missing: a half-finished pak has the wrong size (#59), not only
+    /// mismatch counts as missing: a half-finished pak has the wrong size, not only
     /// the absent entry.
     /// </summary>
     public List<string> Missing(IEnumerable<(string name, long size)> paks)
@@ -95,7 +95,7 @@ public sealed class SavePatchInfo
     }
 
     /// <summary>
-    /// Whether the patch info save is on disk the way it was delivered (#59). Size and hash settle the
+    /// Whether the patch info save is on disk the way it was delivered. Size and hash settle the
     /// common case; otherwise a readable record decides, and without one the size alone does.
     /// </summary>
     public static bool IsUpToDate(

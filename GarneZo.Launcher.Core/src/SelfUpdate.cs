@@ -6,7 +6,7 @@ namespace GarneZo.Launcher.Core;
 /// <summary>
 /// The launcher staged its own next build from <c>launcher/...</c>, so launching hands the
 /// swap to a PowerShell script, which waits for this process to be gone, copies the staged
-/// tree over the launcher folder and starts it again (#1).
+/// tree over the launcher folder and starts it again.
 /// </summary>
 public static class SelfUpdate
 {

@@ -258,11 +258,11 @@ public sealed class Updater
                 // -1 marks an absent file, as distinct from an empty one; ExistingBytes clamps it
                 // to 0.
                 long localSize = File.Exists(localPath) ? new FileInfo(localPath).Length : -1;
-                int ii = i;
+                int fileIndex = i;
                 var state = Matches(placement, localPath, e, n =>
                 {
                     done += n;
-                    report(new OpProgress(ii, placements.Count, done, total, e.Path), false);
+                    report(new OpProgress(fileIndex, placements.Count, done, total, e.Path), false);
                 }, ct) ? PlannedState.Unchanged : PlannedState.Download;
 
                 // A launcher file already verified in the stage folder needs no download.
@@ -365,7 +365,7 @@ public sealed class Updater
             for (int i = 0; i < pending.Count; i++)
             {
                 var f = pending[i];
-                int ii = i;
+                int fileIndex = i;
                 long before = done;
                 // Forced so that the name of each new file is shown even inside the throttle
                 // window.
@@ -375,7 +375,7 @@ public sealed class Updater
                 var part = await DownloadVerifiedAsync(f.Entry, n =>
                 {
                     done += n;
-                    report(new OpProgress(ii, pending.Count, done, total, f.Entry.Path), false);
+                    report(new OpProgress(fileIndex, pending.Count, done, total, f.Entry.Path), false);
                 }, ct);
 
                 // A failed pass that is resumed reports its prefix twice. With a 10 MiB entry, a

@@ -55,7 +55,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            // Tray kaputt: das Fenster bleibt der Weg zurueck
+            // The tray failed: the window remains the way back
             Log.Write("tray", ex);
             // This resets the tray flow to the shown state before the window is shown again, so
             // that flow and window agree even when the icon could not be used.
@@ -116,7 +116,7 @@ public partial class MainWindow : Window
         _tray = null;
     }
 
-    // Pro Durchlauf neu: Patcher und Server koennen sich zwischen zwei Laeufen aendern.
+    // New for each run: the patcher and the server can change between two runs.
     private Updater NewUpdater()
     {
         var patcher = CurrentPatcher();
@@ -161,7 +161,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // Ein Lauf zur Zeit: wer waehrend eines Laufs anstoesst, bekommt den laufenden zurueck.
+    // One run at a time: a start during a run gets the running task back.
     private Task AutoUpdateAsync(bool manual = false)
     {
         // The running task is handed back, so a manual check during an automatic run joins it. In
@@ -483,7 +483,7 @@ public partial class MainWindow : Window
         var current = "";
         var progress = new Progress<OpProgress>(p =>
         {
-            // bereits angefangene Teile zaehlen nicht zur Geschwindigkeit
+            // parts already started do not count towards the speed
             if (p.Current.Length > 0 && p.Current != current)
             {
                 current = p.Current;
@@ -607,7 +607,7 @@ public partial class MainWindow : Window
         }
         try
         {
-            // nur neu starten, wenn die bereitgelegten Dateien zum signierten Manifest passen
+            // restart only if the staged files match the signed manifest
             var manifest = _signedManifest;
             // Staged files are checked against a signed manifest before restarting. Without one,
             // no restart happens.
