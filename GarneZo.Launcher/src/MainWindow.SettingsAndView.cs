@@ -416,7 +416,7 @@ public partial class MainWindow : Window
             byte shade = (byte)random.Next(256);
             // Premultiplied format: colour channels must not exceed alpha, so a zero mask also
             // zeroes the shade.
-            byte mask = (byte)(random.Next(2) == 0 ? 0 : 255);   // one star in two survives
+            byte mask = (byte)(random.Next(2) == 0 ? 0 : 255);   // one pixel in two survives
             pixels[i] = (byte)(shade * mask / 255);
             pixels[i + 1] = (byte)(shade * mask / 255);
             pixels[i + 2] = (byte)(shade * mask / 255);
